@@ -127,7 +127,7 @@ internal static class Core
             GameObject holder = new("DraculaTrainingRoom");
             // Only a MonoBehaviour host is needed to run coroutines.
             host = holder.AddComponent<IgnorePhysicsDebugSystem>(); // any stock MonoBehaviour works
-            Object.DontDestroyOnLoad(holder);
+            UnityEngine.Object.DontDestroyOnLoad(holder);
         }
         return host!.StartCoroutine(routine.WrapToIl2Cpp());
     }

@@ -70,6 +70,28 @@ internal static class Probe
         Core.Log.LogInfo("dt-probe: done");
     }
 
+    /// <summary>
+    /// The AI population (the units dt.census counts) grouped by prefab name, with each group's
+    /// count and its first unit's position, written to census_&lt;tag&gt;.tsv.
+    /// </summary>
+    public static void Census(string tag)
+    {
+        var units = Ecs.ToList(Ecs.Query(EntityQueryOptions.IncludeDisabled,
+            typeof(UnitLevel), typeof(AggroConsumer), typeof(Translation)));
+        var sb = new StringBuilder();
+        sb.AppendLine("name\tcount\tx\ty\tz");
+        var groups = units.GroupBy(u => Core.Name(Ecs.Guid(u))).OrderBy(g => g.Key, StringComparer.Ordinal).ToList();
+        foreach (var g in groups)
+        {
+            float3 p = Ecs.Read<Translation>(g.First()).Value;
+            sb.AppendLine($"{g.Key}\t{g.Count()}\t{p.x:F2}\t{p.y:F2}\t{p.z:F2}");
+        }
+        string dir = Path.Combine(Core.DataDir, "probe");
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "census_" + tag + ".tsv"), sb.ToString());
+        Core.Log.LogInfo($"dt-probe: census {tag}: {units.Count} AI units in {groups.Count} kinds");
+    }
+
     /// <summary>All loaded entities whose prefab name matches, dumped with components.</summary>
     static void DumpNamed(string[] parts, string path)
     {
