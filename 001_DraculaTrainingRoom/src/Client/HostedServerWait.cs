@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using HarmonyLib;
 using ProjectM;
@@ -51,6 +52,25 @@ internal static partial class HostedServerWait
     pid = processId;
     started = DateTime.UtcNow;
     announced = false;
+  }
+
+  /// <summary>
+  /// True while the launched server process is alive, has not written its ready file yet, and
+  /// MaxWait has not passed since it was launched.
+  /// </summary>
+  internal static bool Waiting()
+  {
+    if (pid == 0 || readyFile == null) return false;
+    if (DateTime.UtcNow - started > MaxWait) return false;
+    if (File.Exists(readyFile)) return false;
+    try
+    {
+      using var process = Process.GetProcessById((int)pid);
+      return !process.HasExited;
+    }
+    // A process that is gone is no longer found, or has exited since it was looked up.
+    catch (ArgumentException) { return false; }
+    catch (InvalidOperationException) { return false; }
   }
 
   // Resetting the attempt count keeps the client retrying while the server is

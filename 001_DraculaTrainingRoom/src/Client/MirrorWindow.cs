@@ -7,6 +7,7 @@ using ProjectM;
 using ProjectM.UI;
 using Stunlock.Localization;
 using TMPro;
+using Unity.Entities;
 using UnityEngine;
 using UnityEngine.UI;
 using Button = UnityEngine.UI.Button;

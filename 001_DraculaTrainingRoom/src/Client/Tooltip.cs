@@ -544,7 +544,7 @@ internal static class Tooltip
     // --- ability text ---------------------------------------------------------
 
     /// <summary>What an ability is, straight out of the game's managed data.</summary>
-    public static (string name, string description) AbilityText(int abilityGuid)
+    public static (string title, string detail) AbilityText(int abilityGuid)
     {
         try
         {

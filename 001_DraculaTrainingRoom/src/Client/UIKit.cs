@@ -92,19 +92,19 @@ namespace DraculaTrainingRoom.Client
             return tmp;
         }
 
-        public static void Paint(Button b, bool selected, bool available = true)
+        public static void Paint(Button b, bool selected, bool back = true)
         {
             ColorBlock cb = b.colors;
-            cb.normalColor = available
+            cb.normalColor = back
                 ? (selected ? Selected : ChipColor)
                 : Unavailable;
-            cb.highlightedColor = available
+            cb.highlightedColor = back
                 ? (selected ? Selected : ChipHover)
                 : Unavailable;
             // Matching selected to normal stops a clicked chip from staying highlighted after
             // focus remains on it.
             cb.selectedColor = cb.normalColor;
-            cb.pressedColor = available ? Selected : Unavailable;
+            cb.pressedColor = back ? Selected : Unavailable;
             b.colors = cb;
             // Instant cross-fade applies the new normal color now; otherwise the graphic keeps its
             // old tint until the next state change.
@@ -214,10 +214,10 @@ namespace DraculaTrainingRoom.Client
             return chip;
         }
 
-        public static RectTransform Row(Transform parent, float spacing = 6f, bool wrap = false)
+        public static RectTransform Row(Transform parent, float spacing = 6f, bool padding = false)
         {
-            RectTransform rt = Rect(wrap ? "Flow" : "Row", parent);
-            if (wrap)
+            RectTransform rt = Rect(padding ? "Flow" : "Row", parent);
+            if (padding)
             {
                 GridLayoutGroup g = rt.gameObject.AddComponent<GridLayoutGroup>();
                 // Flow rows use fixed 150x34 cells, so chip widths from LayoutElement are ignored

@@ -493,7 +493,7 @@ internal static class VanillaUI
         Label = go.GetComponentInChildren<TextMeshProUGUI>(true),
     };
 
-    public static System.ValueTuple<RectTransform, TextMeshProUGUI> Window(Transform parent, string title)
+    public static (RectTransform win, TextMeshProUGUI title) Window(Transform parent, string title)
     {
         var clone = Clone(window, parent);
         var rect = clone.GetComponent<RectTransform>();
@@ -659,12 +659,12 @@ internal static class VanillaUI
         return widget;
     }
 
-    public static (RectTransform Rect, RectTransform Content) Scroll(Transform parent, bool vertical = false)
+    public static (RectTransform outer, RectTransform content) Scroll(Transform parent, bool caption = false)
     {
         var widget = Clone(scroll, parent);
         var content = ScrollContent(widget.transform);
         var pane = content != null ? content.GetComponent<RectTransform>() : null;
-        if (vertical && pane != null)
+        if (caption && pane != null)
         {
             var gridCells = pane.GetComponent<GridLayoutGroup>();
             // DestroyImmediate removes the grid at once; a GameObject cannot hold two layout
@@ -745,11 +745,11 @@ internal static class VanillaUI
         image.raycastTarget = raycast;
         return image;
     }
-    public static TextMeshProUGUI Label(Transform parent, string text, float size = 18, TextAlignmentOptions align = TextAlignmentOptions.Left, Color? color = null, bool title = false)
+    public static TextMeshProUGUI Label(Transform parent, string text, float size = 18, TextAlignmentOptions align = TextAlignmentOptions.Left, Color? color = null, bool gold = false)
     {
         var l = UIKit.Label(parent, text, size, align, color ?? new Color(0.9f, 0.9f, 0.9f, 1f));
-        var font = title ? TitleFont : TextFont;
-        var mat = title ? TitleMaterial : TextMaterial;
+        var font = gold ? TitleFont : TextFont;
+        var mat = gold ? TitleMaterial : TextMaterial;
         if (font != null) l.font = font;
         if (mat != null) l.fontSharedMaterial = mat;
         l.richText = true;
