@@ -21,7 +21,7 @@ public sealed class ServerGame
     public Content Content { get; }
     public string SaveDirectory { get; }
     public bool Loaded { get; private set; }
-    public Entity User { get; private set; }
+    public Entity User { get; set; }
     public Entity Character => EM.GetComponentData<User>(User).LocalCharacter._Entity;
 
     /// Messages the server sent the player, in order; the server program prints them.
