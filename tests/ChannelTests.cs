@@ -131,3 +131,10 @@ public class MirrorServiceTests(ServerFixture f)
         Assert.Equal(2, f.EM.GetComponentData<StoredBlood>(Newest(potion)).SecondaryBlood.BuffIndex);
     }
 }
+
+[Collection("server")]
+public class TestCommandsOffTests(ServerFixture f)
+{
+    [Fact]
+    public void WithoutTheFlagTestCommandsAreUnknown() => Assert.Equal("error unknown command dt.state", f.Ask("dt.state"));
+}

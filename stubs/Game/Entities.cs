@@ -98,8 +98,8 @@ namespace Unity.Entities
             public readonly Dictionary<int, IList> Buffers = new();
         }
 
+        /// Indexes are not reused, so entities come in the order they were created.
         internal readonly List<Slot> slots = new() { new Slot() };
-        readonly Stack<int> free = new();
 
         internal Slot Get(Entity e) =>
             e.Index > 0 && e.Index < slots.Count && slots[e.Index].Alive && slots[e.Index].Version == e.Version
@@ -109,18 +109,8 @@ namespace Unity.Entities
 
         public Entity Create()
         {
-            int index;
-            if (free.Count > 0)
-            {
-                index = free.Pop();
-                slots[index].Version++;
-            }
-            else
-            {
-                index = slots.Count;
-                slots.Add(new Slot());
-            }
-            slots[index].Alive = true;
+            int index = slots.Count;
+            slots.Add(new Slot { Alive = true });
             return new Entity { Index = index, Version = slots[index].Version };
         }
 
@@ -132,7 +122,6 @@ namespace Unity.Entities
             slot.Components.Clear();
             slot.Buffers.Clear();
             slot.Alive = false;
-            free.Push(e.Index);
         }
 
         public unsafe void Add(Entity e, int typeIndex)
