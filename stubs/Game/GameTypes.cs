@@ -220,7 +220,7 @@ namespace ProjectM
 
     public enum EquipmentType { Weapon, Headgear, Chest, Legs, Footgear, Cape, Gloves, Bag, MagicSource, Grimoire }
 
-    public struct EquippableData : IComponentData { public EquipmentType EquipmentType; }
+    public struct EquippableData : IComponentData { public EquipmentType EquipmentType; public WeaponType WeaponType; public PrefabGUID EquipmentSet; }
     public struct ItemData : IComponentData { public int MaxAmount; public float Weight; }
     public struct Durability : IComponentData { public float Value; public float MaxDurability; }
 
@@ -353,12 +353,12 @@ namespace ProjectM
 
     [System.Flags]
     public enum InputFlag : long { None = 0, Interact = 1, Jump = 2, Ability1 = 4 }
-    public struct InputState { public InputFlag InputsDown; public InputFlag InputsPressed; }
+    public struct EntityInputState { public InputFlag InputsDown; public InputFlag InputsPressed; }
 
     public struct EntityInput : IComponentData
     {
         public float3 Movement;
-        public InputState State;
+        public EntityInputState State;
         public Entity HoveredEntity;
         public float3 AimPosition;
     }

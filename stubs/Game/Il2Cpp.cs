@@ -84,6 +84,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         protected readonly T[] items;
         protected Il2CppArrayBase(T[] items) => this.items = items;
         public int Length => items.Length;
+        public int Count => items.Length;
         public T this[int index] { get => items[index]; set => items[index] = value; }
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();

@@ -84,7 +84,7 @@ internal static class Core
       // Any MonoBehaviour can host coroutines; this component type is only a carrier.
       host = bootstrap.AddComponent<IgnorePhysicsDebugSystem>();
       // Keeps the host, and so the running coroutines, alive across scene loads.
-      Object.DontDestroyOnLoad(bootstrap);
+      UnityEngine.Object.DontDestroyOnLoad(bootstrap);
     }
     return host.StartCoroutine(UCollections.CollectionExtensions.WrapToIl2Cpp(routine));
   }

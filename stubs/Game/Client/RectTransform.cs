@@ -12,6 +12,20 @@ namespace UnityEngine
         public T TryCast<T>() where T : class => this as T;
     }
 
+    public partial class Component
+    {
+        public Component[] GetComponents<T>() => gameObject_.GetComponents<T>();
+    }
+
+    public partial struct Vector4 : IEquatable<Vector4>
+    {
+        public static bool operator ==(Vector4 a, Vector4 b) => a.Equals(b);
+        public static bool operator !=(Vector4 a, Vector4 b) => !a.Equals(b);
+        public bool Equals(Vector4 o) => x == o.x && y == o.y && z == o.z && w == o.w;
+        public override bool Equals(object o) => o is Vector4 v && Equals(v);
+        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
+    }
+
     public static class Screen
     {
         public static int width => 1920;
