@@ -37,7 +37,7 @@ namespace UnityEngine
         public virtual void SetParent(Transform newParent, bool worldPositionStays)
         {
             Vector3 world = position;
-            parent_?.children.Remove(this);
+            parent_?.children.RemoveReference(this);
             parent_ = newParent;
             newParent?.children.Add(this);
             if (worldPositionStays) position = world;
@@ -47,7 +47,7 @@ namespace UnityEngine
         public void SetSiblingIndex(int index)
         {
             if (parent_ == null) return;
-            parent_.children.Remove(this);
+            parent_.children.RemoveReference(this);
             parent_.children.Insert(Math.Clamp(index, 0, parent_.children.Count), this);
         }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);

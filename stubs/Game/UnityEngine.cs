@@ -55,7 +55,7 @@ namespace UnityEngine
         internal virtual void OnDestroyed()
         {
             destroyed = true;
-            lock (live) live.Remove(this);
+            lock (live) live.RemoveReference(this);
         }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
@@ -80,6 +80,16 @@ namespace UnityEngine
             if (original is GameObject) return (T)(Object)copy;
             int index = source.components.IndexOf((Component)(Object)original);
             return (T)(Object)copy.components[index];
+        }
+    }
+
+    static class ReferenceLists
+    {
+        /// Removes the item itself: List.Remove goes by Equals, under which destroyed objects are all equal.
+        internal static void RemoveReference<T>(this List<T> list, T item) where T : class
+        {
+            int i = list.FindIndex(x => ReferenceEquals(x, item));
+            if (i >= 0) list.RemoveAt(i);
         }
     }
 
@@ -248,7 +258,7 @@ namespace UnityEngine
         internal override void OnDestroyed()
         {
             base.OnDestroyed();
-            if (gameObject_ != null && !ReferenceEquals(gameObject_.components.FirstOrDefault(), this)) gameObject_.components.Remove(this);
+            if (gameObject_ != null && !ReferenceEquals(gameObject_.components.FirstOrDefault(), this)) gameObject_.components.RemoveReference(this);
         }
 
         /// Copies public and serialized fields, pointing references inside the copied tree at their copies.

@@ -150,7 +150,8 @@ internal static class Catalog
                     var jewel = Jewel(em, prefab, guid, name);
                     if (jewel != null) jewels.Add(jewel);
                 }
-                else if (em.HasComponent<PrimaryUnitBloodTypeBuffs>(prefab))
+                // A blood type carries the buffs it gives as primary or as secondary blood.
+                else if (em.HasComponent<PrimaryUnitBloodTypeBuffs>(prefab) || em.HasComponent<SecondaryUnitBloodTypeBuffs>(prefab))
                     blood.Add(new BloodTypeEntry { Guid = guid, Internal = name, Name = Pretty(name) });
             }
             guids.Dispose();
