@@ -17,6 +17,17 @@ namespace UnityEngine
         public Component[] GetComponents<T>() => gameObject_.GetComponents<T>();
     }
 
+    public partial class Transform
+    {
+        /// A copy keeps the parent it was put under: the source's parent is not part of the copied tree.
+        internal override void CopyFieldsFrom(Component source, Dictionary<Object, Object> map)
+        {
+            Transform parent = parent_;
+            base.CopyFieldsFrom(source, map);
+            parent_ = parent;
+        }
+    }
+
     public partial struct Vector4 : IEquatable<Vector4>
     {
         public static bool operator ==(Vector4 a, Vector4 b) => a.Equals(b);
