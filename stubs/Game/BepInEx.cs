@@ -20,12 +20,21 @@ namespace BepInEx
         public BepInProcess(string processName) => ProcessName = processName;
     }
 
+    /// The loader's folders. Both programs run in one process here, each under its own loader, so
+    /// a plug-in assembly sees the BepInEx folder of the loader that loaded it.
     public static class Paths
     {
+        static readonly Dictionary<System.Reflection.Assembly, string> roots = new();
+
         public static string GameRootPath { get; set; } = "";
-        public static string BepInExRootPath { get; set; } = "";
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
-        public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
+        public static string BepInExRootPath
+        {
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            get => roots.TryGetValue(System.Reflection.Assembly.GetCallingAssembly(), out string root) ? root : DefaultRoot;
+        }
+        public static string DefaultRoot { get; set; } = "";
+
+        public static void SetRoot(System.Reflection.Assembly plugin, string bepInExRoot) => roots[plugin] = bepInExRoot;
     }
 
     public static class HarmonyExtensions

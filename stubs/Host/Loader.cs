@@ -15,6 +15,11 @@ public static class Loader
     static readonly HashSet<string> loaded = new();
     public static readonly List<BasePlugin> Plugins = new();
 
+    /// The program each plug-in's log belongs to.
+    public static readonly Dictionary<ManualLogSource, string> Sources = new();
+    /// Where a program's log goes besides the console (the server's -logFile).
+    public static readonly Dictionary<string, string> LogFiles = new();
+
     /// Every log line so far, as printed.
     public static readonly List<string> Log = new();
     public static bool Echo = true;
@@ -26,6 +31,8 @@ public static class Loader
             string line = e.ToString();
             lock (Log) Log.Add(line);
             if (Echo) Console.WriteLine(line);
+            if (e.Source != null && Sources.TryGetValue(e.Source, out string process) && LogFiles.TryGetValue(process, out string file))
+                File.AppendAllText(file, line + Environment.NewLine);
         }
         public void Dispose() => Console.Out.Flush();
     }
@@ -46,18 +53,21 @@ public static class Loader
         if (!loaded.Add(process)) return;
         if (Logger.Listeners.Count == 0) Logger.Listeners.Add(new Listener());
         Paths.GameRootPath = gameRoot;
-        Paths.BepInExRootPath = Path.Combine(gameRoot, bepInExFolder);
-        Directory.CreateDirectory(Paths.BepInExRootPath);
+        string bepInEx = Path.Combine(gameRoot, bepInExFolder);
+        if (Paths.DefaultRoot == "") Paths.DefaultRoot = bepInEx;
+        Directory.CreateDirectory(bepInEx);
         string folder = Path.GetDirectoryName(typeof(Loader).Assembly.Location)!;
         foreach (string file in Directory.GetFiles(folder, "DraculaTrainingRoom.*.dll"))
         {
             Assembly assembly = Assembly.LoadFrom(file);
+            Paths.SetRoot(assembly, bepInEx);
             foreach (Type type in assembly.GetTypes())
             {
                 if (!typeof(BasePlugin).IsAssignableFrom(type) || type.GetCustomAttribute<BepInPlugin>() == null) continue;
                 if (!type.GetCustomAttributes<BepInProcess>().Any(p => p.ProcessName.Equals(process, StringComparison.OrdinalIgnoreCase))) continue;
                 BasePlugin plugin = (BasePlugin)Activator.CreateInstance(type)!;
                 Plugins.Add(plugin);
+                Sources[plugin.Log] = process;
                 plugin.Load();
             }
         }

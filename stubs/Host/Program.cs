@@ -18,8 +18,17 @@ if (args.Any(a => a.Equals("-server", StringComparison.OrdinalIgnoreCase)))
     return 0;
 }
 
-Console.Error.WriteLine("the client program is not there yet; use -server");
-return 2;
+{
+    string data = Loader.Arg(args, "-persistentDataPath") ?? Path.Combine(root, "data");
+    Loader.LoadPlugins(Loader.ClientProcess, root);
+    ClientGame client = new(root, data)
+    {
+        HostLoadSeconds = float.Parse(Loader.Arg(args, "-hostLoadSeconds") ?? "3", System.Globalization.CultureInfo.InvariantCulture),
+    };
+    client.Frame();
+    Pump(client.Act, client.Frame);
+    return 0;
+}
 
 /// Reads typed lines on a background thread and runs a frame between lines; in real time at a
 /// terminal, at full speed when the lines are piped in. At the end of input, one more second runs.

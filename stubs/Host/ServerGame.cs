@@ -129,6 +129,13 @@ public sealed class ServerGame
     /// The player joins: a user with its progression, then the character the game spawns for it.
     public Entity Join(string name, ulong platformId)
     {
+        AddUser(name, platformId);
+        return SpawnCharacter();
+    }
+
+    /// A user with its progression, and no character yet.
+    public Entity AddUser(string name, ulong platformId)
+    {
         Entity progression = EM.CreateEntity();
         DynamicBuffer<UnlockedSpellBookAbility> book = EM.AddBuffer<UnlockedSpellBookAbility>(progression);
         foreach (SpellSchoolAbility stock in EM.GetBuffer<SpellSchoolAbility>(Content.PrefabOf("Blood_SpellSchoolAsset")))
@@ -140,7 +147,7 @@ public sealed class ServerGame
         EM.SetComponentData(User, new UserTutorialProgression());
         EM.SetComponentData(User, new ProgressionMapper { ProgressionEntity = progression });
         EM.SetComponentData(User, new NetworkId { Normal_Index = 100 });
-        return SpawnCharacter();
+        return User;
     }
 
     /// The game asks to spawn the character at the coffin's spawn point.

@@ -97,13 +97,20 @@ namespace ProjectM.Network
 
 namespace ProjectM.Shared
 {
-    /// Starts a program. No process is started here: the host plays a hosted server in its own process.
+    /// Starts a program. No process is started here: the host plays a hosted server in its own
+    /// process, so the id is this process's, and the host reads the arguments it was given.
     public sealed class StunProcess_PInvoke
     {
         public uint ProcessId { get; private set; }
+        public string FileName { get; private set; }
+        public string Arguments { get; private set; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool Start(string fileName, string arguments, string dir) => false;
+        public bool Start(string fileName, string arguments, string dir)
+        {
+            (FileName, Arguments, ProcessId) = (fileName, arguments, (uint)Environment.ProcessId);
+            return true;
+        }
     }
 }
 
