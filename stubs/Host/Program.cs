@@ -27,6 +27,7 @@ if (args.Any(a => a.Equals("-server", StringComparison.OrdinalIgnoreCase)))
     };
     client.Frame();
     Pump(client.Act, client.Frame);
+    if (args.Any(a => a.Equals("-dtTest", StringComparison.Ordinal))) return client.RunBench() ? 0 : 1;
     return 0;
 }
 
