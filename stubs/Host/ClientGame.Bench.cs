@@ -1,5 +1,9 @@
 // Stand-in for the game's frame loop under the bench (-dtTest): with no more typed lines, the
-// client keeps running frames until the bench logs its end.
+// client keeps running frames until the bench logs its end; and for the client's top-down camera.
+using ProjectM;
+using ProjectM.Camera;
+using Unity.Entities;
+
 namespace DraculaTrainingRoom.Host;
 
 public sealed partial class ClientGame
@@ -7,8 +11,22 @@ public sealed partial class ClientGame
     /// Game seconds the bench may take at most, so that a stuck scenario still ends.
     public float BenchLimitSeconds = 4 * 3600;
 
-    /// Runs frames until the client plug-in's bench logs `dt-test: done` or a FATAL line, or the
-    /// time limit passes; true when it reached `done`.
+    /// The client's camera, in the game's default view; TopdownCameraSystem runs over it. The
+    /// entity store outlives the session's world, so a second session finds it there.
+    static void SeedCamera(World world)
+    {
+        if (world.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<TopdownCameraState>()).CalculateEntityCount() > 0) return;
+        CameraState view = new() { Zoom = 10f, Pitch = 0.9f };
+        Entity camera = world.EntityManager.CreateEntity(ComponentType.ReadWrite<TopdownCameraState>());
+        world.EntityManager.SetComponentData(camera, new TopdownCameraState
+        {
+            Current = view, Target = view,
+            ZoomSettings = new ZoomSettings { MinZoom = 6f, MaxZoom = 14f, MinPitch = 0.6f, MaxPitch = 1.2f },
+        });
+    }
+
+    /// Runs frames until the client plug-in's bench logs `dt-test: done` or a FATAL line (or its
+    /// routine fails), or the time limit passes; true when it reached `done`.
     public bool RunBench()
     {
         int seen = 0;
@@ -20,7 +38,8 @@ public sealed partial class ClientGame
                 {
                     string line = Loader.Log[seen];
                     if (line.EndsWith("dt-test: done")) return true;
-                    if (line.Contains("dt-test: FATAL")) return false;
+                    // A FATAL line, or the bench's routine stopped by an exception: no `done` comes.
+                    if (line.Contains("dt-test: FATAL") || line.Contains("routine failed: harness:")) return false;
                 }
         }
         Print($"[client] the bench did not end within {BenchLimitSeconds:F0} s");
