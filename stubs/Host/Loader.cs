@@ -60,11 +60,12 @@ public static class Loader
         foreach (string file in Directory.GetFiles(folder, "DraculaTrainingRoom.*.dll"))
         {
             Assembly assembly = Assembly.LoadFrom(file);
-            Paths.SetRoot(assembly, bepInEx);
             foreach (Type type in assembly.GetTypes())
             {
                 if (!typeof(BasePlugin).IsAssignableFrom(type) || type.GetCustomAttribute<BepInPlugin>() == null) continue;
                 if (!type.GetCustomAttributes<BepInProcess>().Any(p => p.ProcessName.Equals(process, StringComparison.OrdinalIgnoreCase))) continue;
+                // Only the program's own plug-ins take this BepInEx folder as their root.
+                Paths.SetRoot(assembly, bepInEx);
                 BasePlugin plugin = (BasePlugin)Activator.CreateInstance(type)!;
                 Plugins.Add(plugin);
                 Sources[plugin.Log] = process;
