@@ -444,7 +444,20 @@ namespace Unity.Collections
         IEnumerator IEnumerable.GetEnumerator() => map.GetEnumerator();
     }
 
-    [StructLayout(LayoutKind.Sequential)]
+    /// UTF-8 text in a fixed number of bytes, as the fixed strings hold it.
+    static unsafe class FixedText
+    {
+        public static string Get(byte* bytes, ushort length) => System.Text.Encoding.UTF8.GetString(bytes, length);
+
+        public static ushort Set(byte* bytes, int capacity, string value)
+        {
+            byte[] data = System.Text.Encoding.UTF8.GetBytes(value ?? "");
+            if (data.Length > capacity) throw new ArgumentException($"text over {capacity} bytes");
+            Marshal.Copy(data, 0, (IntPtr)bytes, data.Length);
+            return (ushort)data.Length;
+        }
+    }
+
     public unsafe struct FixedString512Bytes
     {
         ushort length;
@@ -452,21 +465,14 @@ namespace Unity.Collections
         public FixedString512Bytes(string text) { length = 0; Value = text; }
         public string Value
         {
-            get { fixed (byte* b = bytes) return System.Text.Encoding.UTF8.GetString(b, length); }
-            set
-            {
-                byte[] data = System.Text.Encoding.UTF8.GetBytes(value ?? "");
-                if (data.Length > 510) throw new ArgumentException("text over 510 bytes");
-                fixed (byte* b = bytes) Marshal.Copy(data, 0, (IntPtr)b, data.Length);
-                length = (ushort)data.Length;
-            }
+            get { fixed (byte* b = bytes) return FixedText.Get(b, length); }
+            set { fixed (byte* b = bytes) length = FixedText.Set(b, 510, value); }
         }
         public int Length => length;
         public static implicit operator FixedString512Bytes(string text) => new(text);
         public override string ToString() => Value;
     }
 
-    [StructLayout(LayoutKind.Sequential)]
     public unsafe struct FixedString64Bytes
     {
         ushort length;
@@ -474,14 +480,8 @@ namespace Unity.Collections
         public FixedString64Bytes(string text) { length = 0; Value = text; }
         public string Value
         {
-            get { fixed (byte* b = bytes) return System.Text.Encoding.UTF8.GetString(b, length); }
-            set
-            {
-                byte[] data = System.Text.Encoding.UTF8.GetBytes(value ?? "");
-                if (data.Length > 62) throw new ArgumentException("text over 62 bytes");
-                fixed (byte* b = bytes) Marshal.Copy(data, 0, (IntPtr)b, data.Length);
-                length = (ushort)data.Length;
-            }
+            get { fixed (byte* b = bytes) return FixedText.Get(b, length); }
+            set { fixed (byte* b = bytes) length = FixedText.Set(b, 62, value); }
         }
         public int Length => length;
         public static implicit operator FixedString64Bytes(string text) => new(text);
