@@ -1,7 +1,10 @@
 // Stand-in for the game's frame loop under the bench (-dtTest): with no more typed lines, the
-// client keeps running frames until the bench logs its end; and for the client's top-down camera.
+// client keeps running frames until the bench logs its end; and for what the bench reads of the
+// client world: its top-down camera and the end-game portal's ability data.
 using ProjectM;
 using ProjectM.Camera;
+using Stunlock.Core;
+using Stunlock.Localization;
 using Unity.Entities;
 
 namespace DraculaTrainingRoom.Host;
@@ -10,6 +13,19 @@ public sealed partial class ClientGame
 {
     /// Game seconds the bench may take at most, so that a stuck scenario still ends.
     public float BenchLimitSeconds = 4 * 3600;
+
+    /// The end-game portal's ability group, as the code names it.
+    public const int EndGamePortalAbility = -646168524;
+
+    static void SeedBenchData(World world)
+    {
+        SeedCamera(world);
+        // The portal's ability is named by the portal's own text (the key the client plug-in renames).
+        world.GetExistingSystemManaged<ManagedDataSystem>().ManagedDataRegistry.Add(new PrefabGUID(EndGamePortalAbility), new ManagedAbilityGroupData
+        {
+            Name = new LocalizationKey(AssetGuid.FromGuid(new Il2CppSystem.Guid("0b169ff9-c4cc-4a38-9ba6-545394e8c4d2"))),
+        });
+    }
 
     /// The client's camera, in the game's default view; TopdownCameraSystem runs over it. The
     /// entity store outlives the session's world, so a second session finds it there.

@@ -96,7 +96,7 @@ public sealed partial class ClientGame
         own._PrefabDataLookup = shared._PrefabDataLookup;
         foreach (var (name, guid) in shared._SpawnableNameToPrefabGuidDictionary) own._SpawnableNameToPrefabGuidDictionary[name] = guid;
         SeedClientData(World);
-        SeedCamera(World);
+        SeedBenchData(World);
         connecting = true;
         nextAttempt = Time.time + 1f;
         Print($"[client] connecting to {launch.ConnectAddress?.Address}:{launch.ConnectAddress?.Port}");
