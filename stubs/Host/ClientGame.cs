@@ -128,10 +128,15 @@ public sealed partial class ClientGame
             Loader.LogFiles[Loader.ServerProcess] = file;
         }
         Print($"[client] hosting {save} in {folder}");
-        bool modded = args.Contains("--doorstop-enabled true");
-        Server = modded ? BootServer(folder, save, HostLoadSeconds, "BepInEx_Server")
+        Print($"[client] doorstop variables: server {Doorstop(process.Environment.Keys)}, client {Doorstop(Environment.GetEnvironmentVariables().Keys.Cast<string>())}");
+        // Doorstop starts the BepInEx whose core holds the target assembly.
+        string target = args.Contains("--doorstop-enabled true") ? Quoted(args, "--doorstop-target-assembly") : null;
+        Server = target != null ? BootServer(folder, save, HostLoadSeconds, Path.GetDirectoryName(Path.GetDirectoryName(target)))
             : new ServerGame(folder, save, HostLoadSeconds) { ConsumeMessages = false, Print = Print };
     }
+
+    static string Doorstop(IEnumerable<string> variables) =>
+        variables.Where(v => v.StartsWith("DOORSTOP_", StringComparison.OrdinalIgnoreCase)).Order().ToList() is { Count: > 0 } names ? string.Join(",", names) : "none";
 
     static string Quoted(string args, string flag)
     {

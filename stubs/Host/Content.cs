@@ -107,6 +107,7 @@ public sealed class Content
         Station("TM_Mirror", MirrorGuid, "AB_Interact_UseMirror_AbilityGroup");
         Station("TM_CraftingStation_BloodMixer", 0, "AB_Interact_UseBloodMixer_AbilityGroup");
         Station("TM_CraftingStation_JewelcraftingTable", 0, "AB_Interact_UseJewelcrafting_AbilityGroup");
+        EM.SetComponentData(Station("TM_Salvagestation", 0, "AB_Interact_UseSalvagestation_AbilityGroup"), new Salvagestation());
 
         foreach (string school in Schools)
         {

@@ -60,11 +60,12 @@ public static class Loader
         foreach (string file in Directory.GetFiles(folder, "DraculaTrainingRoom.*.dll"))
         {
             Assembly assembly = Assembly.LoadFrom(file);
-            Paths.SetRoot(assembly, bepInEx);
-            foreach (Type type in assembly.GetTypes())
+            // Only a plug-in of this program gets this loader's folder: the other program's keeps its own.
+            Type[] types = assembly.GetTypes().Where(type => typeof(BasePlugin).IsAssignableFrom(type) && type.GetCustomAttribute<BepInPlugin>() != null
+                && type.GetCustomAttributes<BepInProcess>().Any(p => p.ProcessName.Equals(process, StringComparison.OrdinalIgnoreCase))).ToArray();
+            if (types.Length > 0) Paths.SetRoot(assembly, bepInEx);
+            foreach (Type type in types)
             {
-                if (!typeof(BasePlugin).IsAssignableFrom(type) || type.GetCustomAttribute<BepInPlugin>() == null) continue;
-                if (!type.GetCustomAttributes<BepInProcess>().Any(p => p.ProcessName.Equals(process, StringComparison.OrdinalIgnoreCase))) continue;
                 BasePlugin plugin = (BasePlugin)Activator.CreateInstance(type)!;
                 Plugins.Add(plugin);
                 Sources[plugin.Log] = process;

@@ -98,17 +98,21 @@ namespace ProjectM.Network
 namespace ProjectM.Shared
 {
     /// Starts a program. No process is started here: the host plays a hosted server in its own
-    /// process, so the id is this process's, and the host reads the arguments it was given.
+    /// process, so the id is this process's, and the host reads the arguments it was given and the
+    /// environment it would inherit.
     public sealed class StunProcess_PInvoke
     {
         public uint ProcessId { get; private set; }
         public string FileName { get; private set; }
         public string Arguments { get; private set; }
+        public Dictionary<string, string> Environment { get; private set; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool Start(string fileName, string arguments, string dir)
         {
-            (FileName, Arguments, ProcessId) = (fileName, arguments, (uint)Environment.ProcessId);
+            (FileName, Arguments, ProcessId) = (fileName, arguments, (uint)System.Environment.ProcessId);
+            Environment = System.Environment.GetEnvironmentVariables().Cast<System.Collections.DictionaryEntry>()
+                .ToDictionary(v => (string)v.Key, v => (string)v.Value);
             return true;
         }
     }
@@ -251,7 +255,13 @@ namespace ProjectM.UI
         public LocalizationKey LocalizationKey { get; set; }
         string text = "";
         public string GetText() => text;
-        public void ForceSet(string value) => text = value;
+
+        /// Sets the text, which its object's label shows.
+        public void ForceSet(string value)
+        {
+            text = value;
+            if (gameObject != null && GetComponent<TMP_Text>() is TMP_Text label) label.text = value;
+        }
     }
 
     public class SimpleStunSelectable : Selectable
