@@ -5,13 +5,17 @@ namespace DraculaTrainingRoom.Tests;
 /// Runs the host program as a child process, with typed lines on standard input.
 public sealed record HostRun(int ExitCode, string Output)
 {
-    public static HostRun Start(string gameRoot, string args, params string[] lines)
+    public static HostRun Start(string gameRoot, string args, params string[] lines) => Start(gameRoot, args, new(), lines);
+
+    /// The same, with these variables added to the program's environment.
+    public static HostRun Start(string gameRoot, string args, Dictionary<string, string> env, params string[] lines)
     {
         string host = Path.Combine(AppContext.BaseDirectory, "Host.dll");
         ProcessStartInfo info = new("dotnet", $"\"{host}\" -gameRoot \"{gameRoot}\" {args}")
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
         };
+        foreach (var (name, value) in env) info.Environment[name] = value;
         using Process p = Process.Start(info)!;
         Task<string> output = p.StandardOutput.ReadToEndAsync(), errors = p.StandardError.ReadToEndAsync();
         foreach (string line in lines) p.StandardInput.WriteLine(line);
