@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine's core: objects with Unity's null rule, game objects with their
 // components and hierarchy, behaviours with coroutines, and the clock. The host's frame loop calls
-// Engine.Frame, which advances Time, runs Update on active behaviours, steps coroutines and
-// carries out Destroy at the end of the frame.
+// Engine.Frame, which advances Time, runs Update on active behaviours, steps coroutines, lays out
+// the canvases and carries out Destroy at the end of the frame.
 using System.Collections;
 using System.Reflection;
 
@@ -393,6 +393,7 @@ namespace UnityEngine
             foreach (Coroutine c in coroutines.ToArray())
                 if (!c.endOfFrame) Step(c);
             LateUpdate?.Invoke();
+            Canvas.ForceUpdateCanvases();
             foreach (Coroutine c in coroutines.ToArray())
                 if (c.endOfFrame) { c.endOfFrame = false; Step(c); }
             coroutines.RemoveAll(c => c.done);

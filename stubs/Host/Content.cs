@@ -117,18 +117,23 @@ public sealed class Content
             Prefab($"SpellPassive_{school}_T01");
         }
 
-        foreach (string type in BloodTypes)
+        // A blood type's bonuses as primary blood, then its three traits and its infusion bonus as
+        // secondary blood: stat changes at full quality.
+        for (int t = 0; t < BloodTypes.Length; t++)
         {
+            string type = BloodTypes[t];
             Entity blood = Prefab(type);
+            DynamicBuffer<PrimaryUnitBloodTypeBuffs> bonuses = EM.AddBuffer<PrimaryUnitBloodTypeBuffs>(blood);
             DynamicBuffer<SecondaryUnitBloodTypeBuffs> buffs = EM.AddBuffer<SecondaryUnitBloodTypeBuffs>(blood);
-            for (int i = 1; i <= 3; i++) buffs.Add(new SecondaryUnitBloodTypeBuffs { Buff = Buff($"Buff_{type}_Secondary_{i}").Read() });
+            for (int i = 1; i <= 4; i++)
+            {
+                var (stat, value) = BloodStats[t][(i - 1) % 3];
+                if (i <= 3) bonuses.Add(new PrimaryUnitBloodTypeBuffs { Buff = StatBuff($"Buff_{type}_Primary_{i}", stat, value).Read() });
+                buffs.Add(new SecondaryUnitBloodTypeBuffs { Buff = StatBuff($"Buff_{type}_Secondary_{i}", stat, value / 2).Read() });
+            }
         }
 
-        Item("Item_Chest_T09_Dracula_Rogue", 1, EquipmentType.Chest);
-        Item("Item_Boots_T09_Dracula_Rogue", 1, EquipmentType.Footgear);
-        Item("Item_Weapon_Sword_T08", 1, EquipmentType.Weapon);
-        Item("Item_Weapon_Sword_Legendary_T08", 1, EquipmentType.Weapon);
-        Item("Item_Consumable_HealingPotion_T01", 10);
+        SeedCatalogue();
         Item("Item_Ingredient_Stone", 500);
         foreach (string potion in new[] { "Item_Consumable_BloodMerlot", "Item_Consumable_MixedBloodMerlot" })
             EM.SetComponentData(Item(potion, 1), new StoredBlood());
@@ -137,6 +142,88 @@ public sealed class Content
 
         SeedCharacter();
         SeedThroneRoom();
+    }
+
+    Entity StatBuff(string name, UnitStatType stat, float value)
+    {
+        Entity e = Buff(name);
+        EM.AddBuffer<ModifyUnitStatBuff_DOTS>(e).Add(new ModifyUnitStatBuff_DOTS { StatType = stat, Value = value });
+        return e;
+    }
+
+    static readonly (UnitStatType, float)[][] BloodStats =
+    {
+        new[] { (UnitStatType.PhysicalPower, 10f), (UnitStatType.MaxHealth, 10f), (UnitStatType.PhysicalLifeLeech, 6f) },
+        new[] { (UnitStatType.MovementSpeed, 10f), (UnitStatType.DamageReduction, 8f), (UnitStatType.MaxHealth, 8f) },
+        new[] { (UnitStatType.PhysicalCriticalStrikeChance, 12f), (UnitStatType.PhysicalCriticalStrikeDamage, 20f), (UnitStatType.MovementSpeed, 6f) },
+        new[] { (UnitStatType.SpellPower, 10f), (UnitStatType.SpellLifeLeech, 6f), (UnitStatType.CooldownRecoveryRate, 10f) },
+        new[] { (UnitStatType.PhysicalPower, 8f), (UnitStatType.DamageReduction, 10f), (UnitStatType.WeaponCooldownRecoveryRate, 10f) },
+        new[] { (UnitStatType.ResourceYield, 30f), (UnitStatType.MaxHealth, 6f), (UnitStatType.BloodDrain, 10f) },
+    };
+
+    /// The Mirror's catalogue: gear of each slot at two levels (the T09 rogue pieces are a set with
+    /// their chest, the soul shard a boss amulet), weapons of two kinds (the legendary one with its
+    /// stat mod and infusion tables), consumables of two families over two tiers, and jewel
+    /// templates on spells of two schools.
+    static readonly (string Name, EquipmentType Slot, float Level)[] Gear =
+    {
+        ("Item_Headgear_T08_Tricorn", EquipmentType.Headgear, 80), ("Item_Headgear_T09_Crown", EquipmentType.Headgear, 88),
+        ("Item_Chest_T08_Rogue", EquipmentType.Chest, 80), ("Item_Chest_T09_Dracula_Rogue", EquipmentType.Chest, 88),
+        ("Item_Gloves_T08_Rogue", EquipmentType.Gloves, 80), ("Item_Gloves_T09_Dracula_Rogue", EquipmentType.Gloves, 88),
+        ("Item_Legs_T08_Rogue", EquipmentType.Legs, 80), ("Item_Legs_T09_Dracula_Rogue", EquipmentType.Legs, 88),
+        ("Item_Boots_T08_Rogue", EquipmentType.Footgear, 80), ("Item_Boots_T09_Dracula_Rogue", EquipmentType.Footgear, 88),
+        ("Item_Cloak_T08_Crimson", EquipmentType.Cape, 80), ("Item_Cloak_T09_Dracula", EquipmentType.Cape, 88),
+        ("Item_MagicSource_General_T08_Ruby", EquipmentType.MagicSource, 80), ("Item_MagicSource_General_T09_Emerald", EquipmentType.MagicSource, 88),
+        ("Item_MagicSource_SoulShard_Dracula", EquipmentType.MagicSource, 80),
+        ("Item_Bag_T05_Silk", EquipmentType.Bag, 0), ("Item_Bag_T06_Hide", EquipmentType.Bag, 0),
+    };
+    static readonly (string Name, WeaponType Type, float Level)[] Weapons =
+    {
+        ("Item_Weapon_Sword_T08", WeaponType.Sword, 84), ("Item_Weapon_Sword_Legendary_T08", WeaponType.Sword, 88), ("Item_Weapon_Mace_T08", WeaponType.Mace, 84),
+    };
+    public static readonly string[] StatMods = { "StatMod_PhysicalPower", "StatMod_SpellPower", "StatMod_AttackSpeed", "StatMod_CriticalChance", "StatMod_MovementSpeed", "StatMod_MaxHealth" };
+    public static readonly string[] Infusions = { "SpellMod_Weapon_BloodInfusion", "SpellMod_Weapon_FrostInfusion" };
+    public static readonly string[] JewelMods = { "SpellMod_Shared_Cooldown", "SpellMod_Shared_Damage", "SpellMod_Shared_Range" };
+    static readonly (string School, string[] Mods, string[] Spells)[] Jewels =
+    {
+        ("Blood", new[] { "SpellMod_Blood_Leech", "SpellMod_Blood_Weaken" }, new[] { "AB_Blood_Spell1_AbilityGroup", "AB_Blood_Spell2_AbilityGroup" }),
+        ("Frost", new[] { "SpellMod_Frost_Chill", "SpellMod_Frost_Shield" }, new[] { "AB_Frost_Spell1_AbilityGroup" }),
+    };
+
+    Entity Table(string name, IEnumerable<string> mods)
+    {
+        Entity table = Prefab(name);
+        DynamicBuffer<SpellModTableEntry> entries = EM.AddBuffer<SpellModTableEntry>(table);
+        foreach (string mod in mods) entries.Add(new SpellModTableEntry { SpellMod = Guid(mod) });
+        return table;
+    }
+
+    void SeedCatalogue()
+    {
+        PrefabGUID set = Prefab("Set_Dracula_Rogue").Read();
+        foreach (var (name, slot, level) in Gear)
+        {
+            Entity e = Item(name, 1, slot);
+            if (name.Contains("_T09_Dracula_Rogue")) EM.SetComponentData(e, new EquippableData { EquipmentType = slot, EquipmentSet = set });
+            if (slot == EquipmentType.MagicSource) EM.SetComponentData(e, new SpellLevelSource { Level = level });
+            else if (level > 0) EM.SetComponentData(e, new ArmorLevelSource { Level = level });
+        }
+        foreach (string mod in StatMods.Concat(Infusions).Concat(JewelMods).Concat(Jewels.SelectMany(j => j.Mods))) Prefab(mod);
+        LegendaryItemTemplate legendary = new() { StatModTable = Table("SpellModTable_Weapon_StatMods", StatMods).Read(), InfusionTable = Table("SpellModTable_Weapon_Infusions", Infusions).Read() };
+        foreach (var (name, type, level) in Weapons)
+        {
+            Entity e = Item(name, 1, EquipmentType.Weapon);
+            EM.SetComponentData(e, new EquippableData { EquipmentType = EquipmentType.Weapon, WeaponType = type });
+            EM.SetComponentData(e, new WeaponLevelSource { Level = level });
+            if (name.Contains("Legendary")) EM.SetComponentData(e, legendary);
+        }
+        foreach (var (school, mods, spells) in Jewels)
+        {
+            JewelTemplate template = new() { SpellModTable = Table($"SpellModTable_Jewel_{school}", JewelMods.Concat(mods)).Read() };
+            foreach (string spell in spells) EM.SetComponentData(PrefabOf(spell), template);
+        }
+        foreach (string potion in new[] { "HealingPotion_T01", "HealingPotion_T02", "PhysicalPowerPotion_T01", "PhysicalPowerPotion_T02" })
+            Item("Item_Consumable_" + potion, potion.StartsWith("Healing") ? 10 : 5);
     }
 
     void SeedCharacter()

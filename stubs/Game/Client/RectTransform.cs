@@ -181,6 +181,13 @@ namespace UnityEngine
         }
 
         internal override void Attached() => gameObject.AddComponentInternal(typeof(RectTransform));
+
+        /// Lays out every active root canvas, as the engine does before it draws them each frame.
+        public static void ForceUpdateCanvases()
+        {
+            foreach (Canvas canvas in FindObjectsOfType<Canvas>())
+                if (canvas.transform.parent == null) UI.LayoutRebuilder.ForceRebuildLayoutImmediate((RectTransform)canvas.transform);
+        }
     }
 
     public sealed class CanvasRenderer : Component

@@ -1,7 +1,7 @@
 // Stand-in for Unity's UI (UnityEngine.UI), its event system (UnityEngine.EventSystems) and events
 // (UnityEngine.Events): components that keep their fields, buttons that run their listeners on a
-// click, colour tints that land at once. Nothing is drawn, and layout groups do not move their
-// children: the rebuilder does nothing.
+// click, colour tints that land at once. Nothing is drawn; layout groups place their children
+// (Layout.cs).
 using UnityEngine.EventSystems;
 using UnityEngine.Events;
 
@@ -289,11 +289,5 @@ namespace UnityEngine.UI
         public ContentSizeFitter(nint pointer) : base(pointer) { }
         public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
-    }
-
-    /// Layout is not computed here: a rebuild leaves every rect where its anchors put it.
-    public static class LayoutRebuilder
-    {
-        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
     }
 }
