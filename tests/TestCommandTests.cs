@@ -48,7 +48,7 @@ public class TestCommandTests
     {
         string root = HostRun.NewRoot();
         HostRun run = Bench(root, "dt.dumpprefabs Dracula", "dt.dumpself x", "dt.dumpself ../x", "dt.dumpself sub/x", "dt.chain /x");
-        Assert.Equal("ok 6", run.Reply(1));
+        Assert.Equal("ok 11", run.Reply(1));
         Assert.Contains("==== CHAR_Vampire_Dracula_VBlood", File.ReadAllText(Probe(root, "prefab_Dracula.txt")));
         Assert.Contains("PlayerCharacter", File.ReadAllText(Probe(root, "self_x.txt")));
         Assert.Equal(new[] { "error bad name", "error bad name", "error bad name" }, new[] { run.Reply(3), run.Reply(4), run.Reply(5) });
@@ -64,6 +64,6 @@ public class TestCommandTests
                      "prefab_cli.txt", "live_dracula.txt", "census_load.tsv", "census_60s.tsv" })
             Assert.True(File.Exists(Probe(root, file)), file);
         Assert.Contains("TM_Dracula_WarpRift_GoToDemise", File.ReadAllText(Probe(root, "chunk_portals.tsv")));
-        Assert.Contains("dt-dump: 8 prefabs", run.Output);
+        Assert.Contains("dt-dump: 13 prefabs", run.Output);
     }
 }
