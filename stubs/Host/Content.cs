@@ -181,9 +181,9 @@ public sealed class Content
     {
         ("Item_Weapon_Sword_T08", WeaponType.Sword, 84), ("Item_Weapon_Sword_Legendary_T08", WeaponType.Sword, 88), ("Item_Weapon_Mace_T08", WeaponType.Mace, 84),
     };
-    public static readonly string[] StatMods = { "StatMod_PhysicalPower", "StatMod_SpellPower", "StatMod_AttackSpeed", "StatMod_CriticalChance", "StatMod_MovementSpeed", "StatMod_MaxHealth" };
-    public static readonly string[] Infusions = { "SpellMod_Weapon_BloodInfusion", "SpellMod_Weapon_FrostInfusion" };
-    public static readonly string[] JewelMods = { "SpellMod_Shared_Cooldown", "SpellMod_Shared_Damage", "SpellMod_Shared_Range" };
+    static readonly string[] StatMods = { "StatMod_PhysicalPower", "StatMod_SpellPower", "StatMod_AttackSpeed", "StatMod_CriticalChance", "StatMod_MovementSpeed", "StatMod_MaxHealth" };
+    static readonly string[] Infusions = { "SpellMod_Weapon_BloodInfusion", "SpellMod_Weapon_FrostInfusion" };
+    static readonly string[] JewelMods = { "SpellMod_Shared_Cooldown", "SpellMod_Shared_Damage", "SpellMod_Shared_Range" };
     static readonly (string School, string[] Mods, string[] Spells)[] Jewels =
     {
         ("Blood", new[] { "SpellMod_Blood_Leech", "SpellMod_Blood_Weaken" }, new[] { "AB_Blood_Spell1_AbilityGroup", "AB_Blood_Spell2_AbilityGroup" }),
