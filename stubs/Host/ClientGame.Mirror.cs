@@ -51,6 +51,7 @@ public sealed partial class ClientGame
                 {
                     if (control is Button button) button.OnPointerClick(new PointerEventData(EventSystem.current));
                     else if (control is SimpleStunButton stun) stun.OnPointerClick(new PointerEventData(EventSystem.current));
+                    Print($"[client] clicked \"{rest}\"");
                 }
                 break;
             case "hover":
