@@ -34,6 +34,7 @@ public class ClientMirrorTests
         foreach (string tab in new[] { "Appearance", "Armour & jewellery", "Weapons", "Consumables", "Blood potions", "Jewels" })
             Assert.Contains(Label(tab), open);
         Assert.DoesNotContain(Label("Best only"), open);
+        Assert.Contains("vanilla ui: failed: no HUD canvas", run.Output);
         Assert.DoesNotContain("PelvazaMirror", run.Output[run.Output.IndexOf("mirror: closed")..]);
     }
 
@@ -96,7 +97,7 @@ public class ClientMirrorTests
             .Concat(new[] { "click Warrior – Trait III", "click 5", "ui", "click Create ×5", "/wait 1" }).ToArray());
         string[] screens = Screens(run);
         Assert.Contains("<b>III</b>  5% Weapon Cooldown Recovery Rate", screens[0]);
-        // At 45 % trait III is out of reach: the choice falls to II, and a click on III changes nothing.
+        // At 45 % trait III is out of reach: the choice falls to II and stays there.
         Assert.Contains(Label("<color=#DBAD5C>Blood infusion</color>  Warrior (45 %)"), screens[1]);
         Assert.Contains(Label("<b>II</b>  2.3% Damage Reduction"), screens[1]);
         Assert.Equal(5, Count(run.Output, "dt-mirror: blood potion BloodType_Rogue 100% / BloodType_Warrior"));

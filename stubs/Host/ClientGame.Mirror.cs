@@ -43,8 +43,7 @@ public sealed partial class ClientGame
         switch (act)
         {
             case "mirror":
-                if (World == null) Print("[client] not in a game");
-                else Appearance(appearance == null || !appearance.activeSelf);
+                if (InGame()) Appearance(appearance == null || !appearance.activeSelf);
                 break;
             case "click":
                 if (Control(rest) is Selectable control)
