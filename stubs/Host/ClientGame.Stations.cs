@@ -1,6 +1,6 @@
 // Stand-in for the game client's station menus: the salvage menu opened on the Instant Devourer or
 // on another salvage station (built by the player when none stands), items put into the open
-// station, the Devourer's act of the server program, and a click on a control by its text.
+// station, and the Devourer's act of the server program.
 using ProjectM;
 using ProjectM.CodeGeneration;
 using ProjectM.Scripting;
@@ -11,7 +11,6 @@ using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace DraculaTrainingRoom.Host;
 
@@ -37,9 +36,6 @@ public sealed partial class ClientGame
                 break;
             case "/put":
                 PutIntoOpenStation(rest);
-                break;
-            case "click":
-                ClickControl(rest);
                 break;
             default:
                 done = false;
@@ -116,16 +112,5 @@ public sealed partial class ClientGame
         AddItemResponse added = Server.World.GetExistingSystemManaged<ServerScriptMapper>()._ServerGameManager
             .TryAddInventoryItem(input, Server.Content.Guid(a[0]), int.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture));
         Print($"[client] put {a[0]} x{a[1]}: {added.Result}");
-    }
-
-    /// Clicks the first shown control whose label reads that text.
-    void ClickControl(string text)
-    {
-        Selectable control = UnityEngine.Object.FindObjectsOfType<Selectable>()
-            .FirstOrDefault(s => s.GetComponentsInChildren<TMP_Text>().Any(t => t.text == text));
-        if (control is Button button) button.OnPointerClick(null);
-        else if (control is SimpleStunButton stun) stun.OnPointerClick(null);
-        else { Print($"[client] no control \"{text}\""); return; }
-        Print($"[client] clicked \"{text}\"");
     }
 }
