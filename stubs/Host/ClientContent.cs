@@ -41,7 +41,7 @@ public static class ClientContent
         ("Item_Consumable_PhysicalPowerPotion_T02", "Potion of Rage", "Potion de rage", "Much more physical power for a while.", "Bien plus de puissance physique un moment."),
         ("Item_Consumable_BloodMerlot", "Blood Merlot", "Merlot de sang", "Holds one blood.", "Contient un sang."),
         ("Item_Consumable_MixedBloodMerlot", "Mixed Blood Merlot", "Merlot de sang mêlé", "Holds a blend of two bloods.", "Contient un mélange de deux sangs."),
-        ("AB_Blood_Spell1_AbilityGroup", "Blood Rite", "Rite de sang", "Drains the blood of those around you.", "Draine le sang de ceux qui vous entourent."),
+        ("AB_Blood_BloodRite_AbilityGroup", "Blood Rite", "Rite de sang", "Drains the blood of those around you.", "Draine le sang de ceux qui vous entourent."),
         ("AB_Blood_Spell2_AbilityGroup", "Sanguine Coil", "Spirale sanguine", "A bolt that heals you.", "Un trait qui vous soigne."),
         ("AB_Frost_Spell1_AbilityGroup", "Frost Bat", "Chauve-souris de givre", "A bat of ice that chills.", "Une chauve-souris de glace qui glace."),
     };

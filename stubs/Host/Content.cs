@@ -113,8 +113,9 @@ public sealed class Content
         {
             Entity asset = Prefab(school + "_SpellSchoolAsset");
             DynamicBuffer<SpellSchoolAbility> abilities = EM.AddBuffer<SpellSchoolAbility>(asset);
+            // Blood's first spell keeps the game's name, Blood Rite, which the bench asks for.
             for (int tier = 0; tier < 2; tier++)
-                abilities.Add(new SpellSchoolAbility { AbilityGroup = Prefab($"AB_{school}_Spell{tier + 1}_AbilityGroup").Read(), Tier = tier });
+                abilities.Add(new SpellSchoolAbility { AbilityGroup = Prefab(school == "Blood" && tier == 0 ? "AB_Blood_BloodRite_AbilityGroup" : $"AB_{school}_Spell{tier + 1}_AbilityGroup").Read(), Tier = tier });
             Prefab($"SpellPassive_{school}_T01");
         }
 
@@ -187,7 +188,7 @@ public sealed class Content
     static readonly string[] JewelMods = { "SpellMod_Shared_Cooldown", "SpellMod_Shared_Damage", "SpellMod_Shared_Range" };
     static readonly (string School, string[] Mods, string[] Spells)[] Jewels =
     {
-        ("Blood", new[] { "SpellMod_Blood_Leech", "SpellMod_Blood_Weaken" }, new[] { "AB_Blood_Spell1_AbilityGroup", "AB_Blood_Spell2_AbilityGroup" }),
+        ("Blood", new[] { "SpellMod_Blood_Leech", "SpellMod_Blood_Weaken" }, new[] { "AB_Blood_BloodRite_AbilityGroup", "AB_Blood_Spell2_AbilityGroup" }),
         ("Frost", new[] { "SpellMod_Frost_Chill", "SpellMod_Frost_Shield" }, new[] { "AB_Frost_Spell1_AbilityGroup" }),
     };
 
