@@ -60,7 +60,7 @@ namespace ProjectM.Scripting
 {
     public sealed class ServerGameManager
     {
-        readonly World world;
+        internal readonly World world;
         public ServerGameManager(World world) => this.world = world;
 
         public double ServerTime => UnityEngine.Time.time;
@@ -367,12 +367,7 @@ namespace ProjectM
         }
 
         public static bool TryGetInventoryEntity(ServerGameManager manager, Entity owner, out Entity inventory, int index = 0) =>
-            TryGetInventoryEntity(Ecs.AnyWorld.EntityManager, owner, out inventory, index);
-    }
-
-    internal static class Ecs
-    {
-        internal static World AnyWorld => World.s_AllWorlds.First(w => w.IsCreated);
+            TryGetInventoryEntity(manager.world.EntityManager, owner, out inventory, index);
     }
 
     public static class InventoryUtilitiesServer
