@@ -104,7 +104,7 @@ public class TrainingRoomTests(ServerFixture f)
     }
 
     [Fact]
-    public void OnlyTheThronesDraculaStaysAndADeadOneIsRespawned()
+    public void OnlyTheThronesDraculaStaysAndADeadOneIsSetToRespawn()
     {
         var draculas = () => Ecs.ToList(Ecs.Query(EntityQueryOptions.Default, typeof(VBloodUnit)));
         Assert.Single(draculas());
