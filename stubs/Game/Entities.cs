@@ -12,7 +12,6 @@ namespace Unity.Entities
 {
     public interface IComponentData { }
     public interface IBufferElementData { }
-    public interface ISystemStateComponentData { }
 
     /// Marks a prefab: left out of queries unless asked for, dropped by Instantiate.
     public struct Prefab : IComponentData { }
@@ -78,9 +77,7 @@ namespace Unity.Entities
         public static ComponentType ReadOnly<T>() => new(Il2CppInterop.Runtime.Il2CppType.Of<T>(), AccessMode.ReadOnly);
         public static ComponentType ReadWrite(Il2CppSystem.Type type) => new(type);
         public static ComponentType ReadOnly(Il2CppSystem.Type type) => new(type, AccessMode.ReadOnly);
-        public static ComponentType Exclude<T>() => new(Il2CppInterop.Runtime.Il2CppType.Of<T>(), AccessMode.Exclude);
 
-        public Il2CppSystem.Type GetManagedType() => new(TypeManager.GetType(TypeIndex));
         public bool Equals(ComponentType other) => TypeIndex == other.TypeIndex;
         public override bool Equals(object obj) => obj is ComponentType c && Equals(c);
         public override int GetHashCode() => TypeIndex;
@@ -237,8 +234,6 @@ namespace Unity.Entities
             return system;
         }
 
-        public IEnumerable<ComponentSystemBase> Systems => systems.Values;
-
         public void Dispose()
         {
             IsCreated = false;
@@ -327,7 +322,6 @@ namespace Unity.Entities
         internal EntityQueryOptions Options;
         public EntityQueryBuilder(Allocator allocator) { All = new(); Options = default; }
         public EntityQueryBuilder AddAll(ComponentType type) { All.Add(type); return this; }
-        public EntityQueryBuilder WithAll<T>() { All.Add(ComponentType.ReadOnly<T>()); return this; }
         public EntityQueryBuilder WithOptions(EntityQueryOptions options) { Options = options; return this; }
         public void Dispose() { }
     }
@@ -365,10 +359,7 @@ namespace Unity.Entities
         }
 
         public NativeArray<Entity> ToEntityArray(Allocator allocator) => new(Matching().ToArray());
-        public NativeArray<T> ToComponentDataArray<T>(Allocator allocator) where T : struct =>
-            new(Matching().Select(e => World.Store.Get<T>(e)).ToArray());
         public int CalculateEntityCount() => Matching().Count();
-        public bool IsEmpty => !Matching().Any();
 
         public EntityQueryDesc GetEntityQueryDesc() => new()
         {
@@ -420,7 +411,6 @@ namespace Unity.Collections
         public int Length => items.Count;
         public T this[int index] { get => items[index]; set => items[index] = value; }
         public void Add(T item) => items.Add(item);
-        public void Add(in T item, int unused) => items.Add(item);
         public void Clear() => items.Clear();
         public void Dispose() { }
         public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
@@ -438,7 +428,6 @@ namespace Unity.Collections
         public TValue this[TKey key] { get => map[key]; set => map[key] = value; }
         public bool TryAdd(TKey key, TValue value) => map.TryAdd(key, value);
         public NativeArray<TKey> GetKeyArray(Allocator allocator) => new(map.Keys.ToArray());
-        public NativeArray<TValue> GetValueArray(Allocator allocator) => new(map.Values.ToArray());
         public void Dispose() { }
         public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator() => map.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => map.GetEnumerator();

@@ -13,8 +13,6 @@ namespace Stunlock.Core
     {
         public int GuidHash;
         public PrefabGUID(int guidHash) => GuidHash = guidHash;
-        public static readonly PrefabGUID Empty = default;
-        public bool IsEmpty() => GuidHash == 0;
         public static bool operator ==(PrefabGUID a, PrefabGUID b) => a.GuidHash == b.GuidHash;
         public static bool operator !=(PrefabGUID a, PrefabGUID b) => a.GuidHash != b.GuidHash;
         public bool Equals(PrefabGUID other) => GuidHash == other.GuidHash;

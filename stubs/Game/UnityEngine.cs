@@ -44,8 +44,6 @@ namespace UnityEngine
             Engine.pendingDestroy.Add(target);
         }
 
-        public static void Destroy(Object target, float delay) => Destroy(target);
-
         public static void DestroyImmediate(Object target)
         {
             if (target is null || target.destroyed) return;
