@@ -1,4 +1,4 @@
-// Stand-in for the game client's own data of the seeded prefabs (issue E): the names, descriptions
+// Stand-in for the game client's own data of the seeded prefabs: the names, descriptions
 // and blank icons of the Mirror's items and jewels in the managed data registry, the spell mods'
 // UI blobs, and their English and French strings in the localisation tables.
 using System.Security.Cryptography;

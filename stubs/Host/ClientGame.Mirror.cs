@@ -1,6 +1,7 @@
-// Stand-in for the game client's part at the Mirror and on the screen's controls (issue E): using
+// Stand-in for the game client's part at the Mirror and on the screen's controls: using
 // the Mirror opens the game's appearance menu (a CharacterCreationMenu in a canvas) and using it
-// again closes it, as does a cast of the Mirror's interact ability (dt.interact mirror); the
+// again closes it; a cast of the Mirror's interact ability (dt.interact mirror) opens it, and one
+// of the Devourer's opens the Devourer's salvage menu (dt.interact devourer); the
 // player clicks or hovers the control whose label reads a text; a chat line of the player (a
 // request starting with §) goes to the server, and the server's answer to it is printed.
 using System.Text.RegularExpressions;
@@ -83,12 +84,20 @@ public sealed partial class ClientGame
         appearance.SetActive(show);
     }
 
-    /// The Mirror's interact ability was cast: the appearance menu opens.
+    /// The Mirror's interact ability was cast: the appearance menu opens. The Devourer's: its
+    /// salvage menu opens, as the typed `devourer` opens it, and stays open if it already is.
     void Cast(FromCharacter from, PrefabGUID ability)
     {
-        Entity mirror = Server.World.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabGuidToEntityMap[new PrefabGUID(Content.MirrorGuid)];
-        if (World != null && Server.World.EntityManager.GetBuffer<InteractAbilityBuffer>(mirror)[0].Ability == ability) Appearance(true);
+        if (World == null) return;
+        if (Interact(Content.MirrorGuid) == ability) Appearance(true);
+        else if (Interact(Content.DevourerGuid) == ability
+                 && (salvageMenu == null || World.EntityManager.GetComponentData<PrefabGUID>(SalvageMapper.TargetWorkstation).GuidHash != Content.DevourerGuid))
+            ToggleSalvage(Content.DevourerGuid, "Instant Devourer", false);
     }
+
+    /// The interact ability of the station prefab.
+    PrefabGUID Interact(int prefab) => Server.World.EntityManager.GetBuffer<InteractAbilityBuffer>(
+        Server.World.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabGuidToEntityMap[new PrefabGUID(prefab)])[0].Ability;
 
     /// The active control whose label reads the text; "TEXT #N" takes the Nth of those that do.
     Selectable Control(string text)
