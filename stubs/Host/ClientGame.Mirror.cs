@@ -90,9 +90,7 @@ public sealed partial class ClientGame
     {
         if (World == null) return;
         if (Interact(Content.MirrorGuid) == ability) Appearance(true);
-        else if (Interact(Content.DevourerGuid) == ability
-                 && (salvageMenu == null || World.EntityManager.GetComponentData<PrefabGUID>(SalvageMapper.TargetWorkstation).GuidHash != Content.DevourerGuid))
-            ToggleSalvage(Content.DevourerGuid, "Instant Devourer", false);
+        else if (Interact(Content.DevourerGuid) == ability) ToggleSalvage(Content.DevourerGuid, "Instant Devourer", false, keepOpen: true);
     }
 
     /// The interact ability of the station prefab.

@@ -52,14 +52,16 @@ public sealed partial class ClientGame
 
     SalvagestationSubMenuMapper SalvageMapper => World.GetExistingSystemManaged<SalvagestationSubMenuMapper>();
 
-    /// Opens the salvage menu on the placed station of that prefab, or closes it when it is open there.
-    void ToggleSalvage(int prefab, string name, bool build)
+    /// Opens the salvage menu on the placed station of that prefab, or closes it when it is open
+    /// there (unless keepOpen: then it stays open).
+    void ToggleSalvage(int prefab, string name, bool build, bool keepOpen = false)
     {
         if (!InGame()) return;
         EntityManager em = World.EntityManager;
         Entity station = em.CreateEntityQuery(ComponentType.ReadOnly<Salvagestation>()).Matching()
             .FirstOrDefault(e => em.GetComponentData<PrefabGUID>(e).GuidHash == prefab);
         bool open = salvageMenu != null && SalvageMapper.TargetWorkstation == station && station != Entity.Null;
+        if (open && keepOpen) return;
         CloseSalvage();
         if (open) { Print("[client] salvage menu closed"); return; }
         if (station == Entity.Null && build) station = Build(prefab, name);
