@@ -103,9 +103,8 @@ internal static class Dracula {
             }
         }
 
-        // A living Dracula in the Defeated state keeps that state; any other case is set to
-        // Respawning.
-        if (!alive || spawner.State != Script_Dracula_SpawnerData.DraculaState.Defeated) {
+        // A living Dracula keeps the throne's state; a missing or dead one is set to Respawning.
+        if (!alive) {
             spawner.State = Script_Dracula_SpawnerData.DraculaState.Respawning;
             Ecs.Write(throne, spawner);
         }
