@@ -1052,7 +1052,7 @@ internal static class MirrorWindow
         foreach (var q in new[] { 1, 5, 10 })
         {
             var amount = q;
-            FilterChip(quantities, amount.ToString(), Blood.Quantity == amount, () => Blood.Quantity = amount, Lang.T("tip.quantity"), RebuildRight);
+            FilterChip(quantities, amount.ToString(), Blood.Quantity == amount, () => Blood.Quantity = amount, Lang.T("tip.quantity"));
         }
 
         // the infusion trait, kept legal for the blend in hand

@@ -1342,7 +1342,7 @@ internal static partial class TestHarness
         root.AddComponent<UnityEngine.UI.GraphicRaycaster>();
         var rootRect = root.GetComponent<RectTransform>();
         int clicks = 0;
-        // A failure while building the canvas is logged; the screenshots below still run.
+        // A failure while building the canvas is counted; the screenshots below still run.
         try
         {
             RectTransform window = VanillaUI.Window(rootRect, "Tchern's Mirror").Item1;
@@ -1371,7 +1371,7 @@ internal static partial class TestHarness
             var cells = new List<VanillaUI.Widget>();
             foreach (JewelAbility j in Catalog.Jewels)
                 cells.Add(VanillaUI.RecipeCell(content, j.Icon, j.Name, j.School, null, false));
-            // Needs at least two jewels, or the index throws and the catch logs it.
+            // Needs at least two jewels, or the index throws and the catch counts it as a failure.
             cells[1].Selected = true;
             UIKit.Place(VanillaUI.Button(window, "Create", () => clicks++).Rect, 0.5f, 0, 0, 24, 256, 48);
 
@@ -1387,7 +1387,7 @@ internal static partial class TestHarness
             Log($"kit: tier sprites {VanillaUI.TierCount}, school Blood {VanillaUI.School("Blood")?.Active?.name ?? "none"}, title font {VanillaUI.TitleFont?.name}, text font {VanillaUI.TextFont?.name}");
             UiDump.Write("kit_canvas", rootRect, 60, 20000);
         }
-        catch (Exception e) { Log("FAIL kit canvas: " + e); }
+        catch (Exception e) { Expect(false, "kit canvas: " + e); }
 
         yield return new Wait(1);
         yield return Capture("kit_static");

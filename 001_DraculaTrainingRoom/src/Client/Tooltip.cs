@@ -347,7 +347,8 @@ internal static class Tooltip
             itemLeft = left;
             PlaceItemTip();
             // The result of SetTooltip is passed back so an item the tooltip does not know falls
-            // back to the text panel in Show. The item tooltip itself stays active, though.
+            // back to the text panel in Show, with the item tooltip hidden.
+            if (!known) itemTip.DisableTooltip();
             return known;
         }
         catch (Exception e) { Core.Log.LogWarning($"tooltip: item {guid}: {e.Message}"); return false; }
@@ -532,10 +533,9 @@ internal static class Tooltip
         float shown = percent ? result * 100f : result;
         string stat2 = Catalog.ModNames.TryGetValue(modGuid, out string n) ? n : stat.StatType.ToString();
         string number = shown.ToString("F" + Math.Max(decimals, 1));
-        // One trailing zero and its separator character are dropped, so "12.0" becomes "12", while
-        // "12.5" is left as it is. With two decimals "12.50" becomes "12.", because the cut
-        // removes two characters.
-        if (number.EndsWith("0") && (number.Contains('.') || number.Contains(','))) number = number[..^2];
+        // Trailing zeros and then a bare separator are dropped, so "12.0" becomes "12" and "12.30"
+        // becomes "12.3", while "12.5" is left as it is.
+        if (number.EndsWith("0") && (number.Contains('.') || number.Contains(','))) number = number.TrimEnd('0').TrimEnd('.', ',');
         // The plus sign is added for zero and positive values only; negative numbers already carry
         // their minus.
         return $"<color=#E6E6E6>{(shown >= 0 ? "+" : "")}{number}{(percent ? "%" : "")}</color> {stat2}";

@@ -329,9 +329,9 @@ internal static class VanillaUI
     private static void PrepareWindow()
     {
         if (window == null) return;
-        // Keeps only the background and, inside it, the "Name" title, so a window clone starts
-        // empty apart from its frame and title.
-        DestroyChildrenExcept(window.transform, "HUDPanelBackground");
+        // The window template is the background itself: only its "Name" title stays (and a nested
+        // background keeps only its own), so a window clone starts empty apart from its frame and title.
+        DestroyChildrenExcept(window.transform, "HUDPanelBackground", "Name");
         var background = window.transform.Find("HUDPanelBackground");
         if (background != null) DestroyChildrenExcept(background, "Name");
     }
