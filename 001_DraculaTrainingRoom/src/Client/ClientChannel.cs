@@ -53,8 +53,7 @@ internal static class ClientChannel
     if (callback != null) pending[id] = new Pending { Callback = callback, SentAt = Time.realtimeSinceStartup };
 
     var text = Protocol.Request(id, command, body);
-    var entity_manager = Core.EntityManager;
-    var wire = entity_manager.CreateEntity(
+    var wire = Core.EntityManager.CreateEntity(
       ComponentType.ReadOnly(Il2CppType.Of<FromCharacter>()),
       ComponentType.ReadOnly(Il2CppType.Of<NetworkEventType>()),
       ComponentType.ReadOnly(Il2CppType.Of<SendNetworkEventTag>()),
