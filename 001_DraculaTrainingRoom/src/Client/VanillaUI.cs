@@ -129,9 +129,9 @@ internal static class VanillaUI
         if (menu == null || menu.JewelCraftingSubMenu == null || menu.InventorySubMenu == null) throw new InvalidOperationException("no Jewelcrafting menu prefab");
         // Both sub menus are instantiated under the inactive holder so the prefabs themselves are
         // never altered.
-        var info = UnityEngine.Object.Instantiate(menu.JewelCraftingSubMenu.gameObject, holder.transform, false).GetComponent<JewelCraftingSubMenu>();
+        var crafting = UnityEngine.Object.Instantiate(menu.JewelCraftingSubMenu.gameObject, holder.transform, false).GetComponent<JewelCraftingSubMenu>();
         var inventory = UnityEngine.Object.Instantiate(menu.InventorySubMenu.gameObject, holder.transform, false).GetComponent<InventorySubMenu>();
-        Harvest(info.gameObject);
+        Harvest(crafting.gameObject);
         Harvest(inventory.gameObject);
 
         var missing = new List<string>();
@@ -143,7 +143,7 @@ internal static class VanillaUI
             return go;
         }
 
-        window = Cut(info.transform.Find("MotionRoot/HUDPanelBackground")?.gameObject, "Window");
+        window = Cut(crafting.transform.Find("MotionRoot/HUDPanelBackground")?.gameObject, "Window");
         var tabs = inventory.TabButtons;
         tab = Cut(tabs != null && tabs.Length > 0 ? tabs[0].gameObject : null, "Tab");
         // The tab bar template is the first tab's parent, so it still holds every tab at this
@@ -151,7 +151,7 @@ internal static class VanillaUI
         tabBar = Cut(tabs != null && tabs.Length > 0 ? tabs[0].transform.parent.gameObject : null, "TabBar");
 
         // The school styles come off the crafting menu's own school entries, keyed by the entry name's suffix.
-        var entries = info.SpellSchoolsEntries;
+        var entries = crafting.SpellSchoolsEntries;
         if (entries != null)
         {
             foreach (var entry in entries)
@@ -173,13 +173,13 @@ internal static class VanillaUI
         CompleteSchools();
         schoolTab = Cut(entries != null && entries.Length > 0 ? entries[0].gameObject : null, "SchoolTab");
         schoolBar = Cut(entries != null && entries.Length > 0 ? entries[0].transform.parent.gameObject : null, "SchoolBar");
-        recipe = Cut(info.RecipeEntryPrefab != null ? info.RecipeEntryPrefab.gameObject : null, "Recipe");
-        scroll = Cut(info.RecipesParent != null ? FindUp(info.RecipesParent.transform, "Scroll View") : null, "Scroll");
-        button = Cut(info.JewelInfo?.Button != null ? info.JewelInfo.Button.gameObject : null, "Button");
+        recipe = Cut(crafting.RecipeEntryPrefab != null ? crafting.RecipeEntryPrefab.gameObject : null, "Recipe");
+        scroll = Cut(crafting.RecipesParent != null ? FindUp(crafting.RecipesParent.transform, "Scroll View") : null, "Scroll");
+        button = Cut(crafting.JewelInfo?.Button != null ? crafting.JewelInfo.Button.gameObject : null, "Button");
         // Takes the first sort or drop button the inventory has, in this order.
         var sortButton = inventory.SelfSortButton ?? inventory.AllSortButton ?? inventory.DropAllButton;
         smallButton = Cut(sortButton != null ? sortButton.gameObject : null, "SmallButton");
-        var modEntry = info.JewelInfo?.SpellModEntryParent?.EntryPrefab;
+        var modEntry = crafting.JewelInfo?.SpellModEntryParent?.EntryPrefab;
         modRow = Cut(modEntry != null ? modEntry.gameObject : null, "ModRow");
         if (modEntry != null)
         {
@@ -218,7 +218,7 @@ internal static class VanillaUI
 
         // The two sub menu clones are only sources. Every template was cut from them as a separate
         // copy, so they can be destroyed before stripping without touching the templates.
-        UnityEngine.Object.DestroyImmediate(info.gameObject);
+        UnityEngine.Object.DestroyImmediate(crafting.gameObject);
         UnityEngine.Object.DestroyImmediate(inventory.gameObject);
         var stripped = 0;
         // Stripping runs before the Prepare steps so their layout edits act on clones that carry
@@ -532,10 +532,10 @@ internal static class VanillaUI
             widget.Label.enableWordWrapping = false;
             widget.Label.overflowMode = TextOverflowModes.Ellipsis;
         }
-        var molds = widget.Rect.gameObject.AddComponent<LayoutElement>();
+        var layout = widget.Rect.gameObject.AddComponent<LayoutElement>();
         if ( width > 0 )
-            molds.preferredWidth = molds.minWidth = width;
-        molds.preferredHeight = molds.minHeight = height;
+            layout.preferredWidth = layout.minWidth = width;
+        layout.preferredHeight = layout.minHeight = height;
         widget.OnClick(onClick);
         return widget;
     }
@@ -587,17 +587,17 @@ internal static class VanillaUI
     // compact cell moves the icon to the left and lets the name fill the cell beside it.
     public static Widget RecipeCell( Transform parent, Sprite icon, string name, string sub, Action onClick, bool compact = false )
     {
-        var wrap = Clone(recipe, parent);
-        var widget = Wrap(wrap);
+        var go = Clone(recipe, parent);
+        var widget = Wrap(go);
         if ( compact )
         {
-            var background = wrap.transform.Find("IconBackground")?.GetComponent<RectTransform>();
+            var background = go.transform.Find("IconBackground")?.GetComponent<RectTransform>();
             if (background != null)
             {
                 background.sizeDelta = new Vector2(44, 44);
                 background.anchoredPosition = new Vector2(8, 0);
             }
-            var label = wrap.transform.Find("ItemName")?.GetComponent<RectTransform>();
+            var label = go.transform.Find("ItemName")?.GetComponent<RectTransform>();
             if (label != null)
             {
                 label.anchorMin = Vector2.zero;
@@ -611,16 +611,16 @@ internal static class VanillaUI
                 if (text != null) text.alignment = TextAlignmentOptions.MidlineLeft;
             }
         }
-        widget.Icon = wrap.transform.Find("IconBackground/ItemIcon")?.GetComponent<UnityEngine.UI.Image>();
+        widget.Icon = go.transform.Find("IconBackground/ItemIcon")?.GetComponent<UnityEngine.UI.Image>();
         if (widget.Icon != null)
         {
             widget.Icon.sprite = icon;
             // The image is turned off for a null icon so it draws no empty white square.
             widget.Icon.enabled = icon != null;
         }
-        widget.Label = wrap.transform.Find("ItemName")?.GetComponent<TextMeshProUGUI>();
+        widget.Label = go.transform.Find("ItemName")?.GetComponent<TextMeshProUGUI>();
         if (widget.Label != null) widget.Label.text = name;
-        widget.Sub = wrap.transform.Find("Duration")?.GetComponent<TextMeshProUGUI>();
+        widget.Sub = go.transform.Find("Duration")?.GetComponent<TextMeshProUGUI>();
         if (widget.Sub != null)
         {
             widget.Sub.text = sub ?? "";
@@ -661,8 +661,8 @@ internal static class VanillaUI
 
     public static (RectTransform outer, RectTransform content) Scroll(Transform parent, bool caption = false)
     {
-        var widget = Clone(scroll, parent);
-        var content = ScrollContent(widget.transform);
+        var go = Clone(scroll, parent);
+        var content = ScrollContent(go.transform);
         var pane = content != null ? content.GetComponent<RectTransform>() : null;
         if (caption && pane != null)
         {
@@ -678,7 +678,7 @@ internal static class VanillaUI
             stack.childForceExpandWidth = true;
             stack.childForceExpandHeight = false;
         }
-        return (widget.GetComponent<RectTransform>(), pane);
+        return (go.GetComponent<RectTransform>(), pane);
     }
 
     // A spell mod row with the tier pearl; chosen rows are bright, the others dimmed, and a click handler
