@@ -1146,7 +1146,7 @@ internal static class MirrorWindow
     private static void TraitRow(Transform parent, BloodTypeEntry type, List<string> traits, int i)
     {
         var reached = Blood.SecondaryQuality >= TraitQuality[i];
-        var row = UIKit.Row(parent, 10f, padding: false);
+        var row = UIKit.Row(parent, 10f, flow: false);
         UIKit.Height(row, 70);
         TierLabel(row, i, reached);
 
@@ -1175,7 +1175,7 @@ internal static class MirrorWindow
         var frame = UIKit.Image(box, Color.white);
         var button = box.gameObject.AddComponent<Button>();
         button.targetGraphic = frame;
-        UIKit.Paint(button, reached && Blood.Trait == i, back: reached);
+        UIKit.Paint(button, reached && Blood.Trait == i, available: reached);
         var index0 = i;
         if (reached) button.onClick.AddListener((Action)(() => { Blood.Trait = index0; SaveFilters(); Rebuild(); }));
         Tooltip.Text(box, heading, detail);
@@ -1185,7 +1185,7 @@ internal static class MirrorWindow
     private static void InfusionBonusRow(Transform parent, List<string> traits)
     {
         var reached = Blood.SecondaryQuality >= TraitQuality[3];
-        var row = UIKit.Row(parent, 10f, padding: false);
+        var row = UIKit.Row(parent, 10f, flow: false);
         UIKit.Height(row, 70);
         TierLabel(row, 3, reached);
         var text = traits.Count > 3 ? traits[3] : "";
@@ -1511,7 +1511,7 @@ internal static class MirrorWindow
     /// <summary>A label and a {−} value {+} {max} stepper, the value in the middle.</summary>
     private static TextMeshProUGUI Stepper(Transform parent, string label, Func<int> get, Action<int> set, int min, int max, int step, string unit = "")
     {
-        var row = UIKit.Row(parent, 8f, padding: false);
+        var row = UIKit.Row(parent, 8f, flow: false);
         UIKit.Height(row, 40);
 
         var caption = VanillaUI.Label(row, label, 18, TextAlignmentOptions.Left, PanelText, gold: false);

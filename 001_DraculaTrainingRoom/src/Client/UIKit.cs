@@ -92,19 +92,19 @@ namespace DraculaTrainingRoom.Client
             return tmp;
         }
 
-        public static void Paint(Button b, bool selected, bool back = true)
+        public static void Paint(Button b, bool selected, bool available = true)
         {
             ColorBlock cb = b.colors;
-            cb.normalColor = back
+            cb.normalColor = available
                 ? (selected ? Selected : ChipColor)
                 : Unavailable;
-            cb.highlightedColor = back
+            cb.highlightedColor = available
                 ? (selected ? Selected : ChipHover)
                 : Unavailable;
             // Matching selected to normal stops a clicked chip from staying highlighted after
             // focus remains on it.
             cb.selectedColor = cb.normalColor;
-            cb.pressedColor = back ? Selected : Unavailable;
+            cb.pressedColor = available ? Selected : Unavailable;
             b.colors = cb;
             // Instant cross-fade applies the new normal color now; otherwise the graphic keeps its
             // old tint until the next state change.
@@ -214,10 +214,10 @@ namespace DraculaTrainingRoom.Client
             return chip;
         }
 
-        public static RectTransform Row(Transform parent, float spacing = 6f, bool padding = false)
+        public static RectTransform Row(Transform parent, float spacing = 6f, bool flow = false)
         {
-            RectTransform rt = Rect(padding ? "Flow" : "Row", parent);
-            if (padding)
+            RectTransform rt = Rect(flow ? "Flow" : "Row", parent);
+            if (flow)
             {
                 GridLayoutGroup g = rt.gameObject.AddComponent<GridLayoutGroup>();
                 // Flow rows use fixed 150x34 cells, so chip widths from LayoutElement are ignored
