@@ -10,7 +10,7 @@ namespace DraculaTrainingRoom.Client;
 /// <summary>
 /// Only loads inside the game client; the dedicated server gets its own copy through ServerLaunch.
 /// </summary>
-[BepInPlugin(Guid, "Dracula Training Room (client)", "1.0.0")]
+[BepInPlugin(Guid, "Dracula Training Room (client)", ModInfo.Version)]
 [BepInProcess("VRising.exe")]
 public class Plugin : BasePlugin
 {
