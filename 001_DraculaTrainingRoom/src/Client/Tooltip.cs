@@ -531,14 +531,14 @@ internal static class Tooltip
             decimals = Math.Clamp(ui.DisplayDecimals, 0, 2);
         }
         float shown = percent ? result * 100f : result;
-        string stat2 = Catalog.ModNames.TryGetValue(modGuid, out string n) ? n : stat.StatType.ToString();
+        string statName = Catalog.ModNames.TryGetValue(modGuid, out string n) ? n : stat.StatType.ToString();
         string number = shown.ToString("F" + Math.Max(decimals, 1));
         // Trailing zeros and then a bare separator are dropped, so "12.0" becomes "12" and "12.30"
         // becomes "12.3", while "12.5" is left as it is.
         if (number.EndsWith("0") && (number.Contains('.') || number.Contains(','))) number = number.TrimEnd('0').TrimEnd('.', ',');
         // The plus sign is added for zero and positive values only; negative numbers already carry
         // their minus.
-        return $"<color=#E6E6E6>{(shown >= 0 ? "+" : "")}{number}{(percent ? "%" : "")}</color> {stat2}";
+        return $"<color=#E6E6E6>{(shown >= 0 ? "+" : "")}{number}{(percent ? "%" : "")}</color> {statName}";
     }
 
     // --- ability text ---------------------------------------------------------
