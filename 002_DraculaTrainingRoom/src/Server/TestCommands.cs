@@ -334,8 +334,8 @@ namespace DraculaTrainingRoom.Server
             {
                 // "mirror" and "devourer" map to the known stations, and an empty body defaults to
                 // the devourer. Any other body is treated as a prefab name.
-                var dev = r.Body == "mirror" ? Structures.MirrorEntity : r.Body == "devourer" || r.Body == "" ? Structures.DevourerEntity : Entity.Null;
-                if (dev == Entity.Null)
+                var station = r.Body == "mirror" ? Structures.MirrorEntity : r.Body == "devourer" || r.Body == "" ? Structures.DevourerEntity : Entity.Null;
+                if (station == Entity.Null)
                 {
                     // arbitrary prefab name: find the nearest live entity and use it directly
                     var at = Ecs.Read<Translation>(r.Character).Value;
@@ -346,11 +346,11 @@ namespace DraculaTrainingRoom.Server
                         // nearest match to the character wins.
                         if (Core.Name(Ecs.Guid(e)) != r.Body) continue;
                         var d = math.distance(at, Ecs.Read<Translation>(e).Value);
-                        if (d < best) { best = d; dev = e; }
+                        if (d < best) { best = d; station = e; }
                     }
-                    if (dev == Entity.Null) return (false, "no " + r.Body);
+                    if (station == Entity.Null) return (false, "no " + r.Body);
                 }
-                var buf = Ecs.Buffer<InteractAbilityBuffer>(dev);
+                var buf = Ecs.Buffer<InteractAbilityBuffer>(station);
                 // Only the first interact ability the entity offers is cast; an empty buffer
                 // throws here.
                 var group = buf[0].Ability;
@@ -365,20 +365,20 @@ namespace DraculaTrainingRoom.Server
                         var slot = slots[i].GroupSlotEntity._Entity; slots.RemoveAt(i);
                         if (Ecs.Exists(slot)) DestroyUtility.Destroy(Core.EntityManager, slot);
                     }
-                var pos = Ecs.Read<Translation>(dev).Value;
-                var tag = $"{dev} @{pos.x:F1},{pos.z:F1}";
+                var pos = Ecs.Read<Translation>(station).Value;
+                var tag = $"{station} @{pos.x:F1},{pos.z:F1}";
                 // point the client's own interactor at the station
                 var it = Ecs.Read<Interactor>(r.Character);
                 // Target and its network id are written together so both sides of the interaction
                 // refer to the same station.
-                it.Target = dev;
-                it.TargetNetworkId = Ecs.Read<ProjectM.Network.NetworkId>(dev);
+                it.Target = station;
+                it.TargetNetworkId = Ecs.Read<ProjectM.Network.NetworkId>(station);
                 Ecs.Write(r.Character, it);
                 var cast = new CastAbilityServerDebugEvent
                 {
                     AbilityGroup = group,
                     Who = Ecs.Read<ProjectM.Network.NetworkId>(r.Character),
-                    AimPosition = new Il2CppSystem.Nullable_Unboxed<float3>(Ecs.Read<Translation>(dev).Value)
+                    AimPosition = new Il2CppSystem.Nullable_Unboxed<float3>(Ecs.Read<Translation>(station).Value)
                 };
                 var fc = PlayerOps.From(r.User, r.Character); Core.DebugEvents.CastAbilityServerDebugEvent(Ecs.Read<ProjectM.Network.User>(r.User).Index, ref cast, ref fc);
                 return (true, Core.Name(group) + " on " + tag);
