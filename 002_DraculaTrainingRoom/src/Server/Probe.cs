@@ -46,11 +46,11 @@ internal static class Probe
     static IEnumerator Later(string dir)
     {
         yield return new WaitForSeconds(30f);
-        var unitSpawns = Ecs.ToList(Ecs.Query(EntityQueryOptions.IncludeDisabled,
+        var vbloods = Ecs.ToList(Ecs.Query(EntityQueryOptions.IncludeDisabled,
             typeof(VBloodUnit), typeof(PrefabGUID)));
-        var unitLevels = Ecs.ToList(Ecs.Query(EntityQueryOptions.IncludeDisabled,
+        var units = Ecs.ToList(Ecs.Query(EntityQueryOptions.IncludeDisabled,
             typeof(UnitLevel), typeof(PrefabGUID)));
-        Core.Log.LogInfo($"dt-probe: after 30 s, {unitSpawns.Count} vbloods, {unitLevels.Count} units");
+        Core.Log.LogInfo($"dt-probe: after 30 s, {vbloods.Count} vbloods, {units.Count} units");
 
         var portals = Ecs.ToList(Ecs.Query(EntityQueryOptions.IncludeDisabled, typeof(ChunkPortal)));
         var sb = new StringBuilder();
