@@ -930,7 +930,7 @@ internal static class MirrorWindow
                    $"{selectedInfusion} " +
                    string.Join(" ", mods.Select(m => $"{m} {(m == 0 ? "0" : power)}"));
 
-        Request("mirror.weapon", body, selectedWeapon.Name);
+        Request(MirrorProtocol.Weapon, body, selectedWeapon.Name);
     }
 
     // --------------------------------------------------------------------- consumables
@@ -1268,7 +1268,7 @@ internal static class MirrorWindow
         // Math.Max(1, …) means a quantity of zero or below still mints one potion. Each potion is
         // a separate request, so a quantity of 5 sends five identical bodies.
         for (var i = 0; i < Math.Max(1, Blood.Quantity); i++)
-            Request("mirror.blood", body, primary.Name);
+            Request(MirrorProtocol.Blood, body, primary.Name);
     }
 
     // -------------------------------------------------------------------------- abilities
@@ -1557,12 +1557,12 @@ internal static class MirrorWindow
         var body = $"{selectedJewel.Guid} {Jewels.Tier} " +
                    string.Join(" ", mods.Select(m => $"{m} {(m == 0 ? "0" : power)}"));
 
-        Request("mirror.jewel", body, selectedJewel.Name);
+        Request(MirrorProtocol.Jewel, body, selectedJewel.Name);
     }
 
     /// <summary>Asks the server for a catalogued inventory item.</summary>
     public static void Give(CatalogItem item, int amount)
-        => Request("mirror.give", $"{item.Guid} {amount}", amount > 1 ? $"{amount} x {item.Name}" : item.Name);
+        => Request(MirrorProtocol.Give, $"{item.Guid} {amount}", amount > 1 ? $"{amount} x {item.Name}" : item.Name);
 
     /// <summary>Posts a mirror command and reports the server's answer.</summary>
     private static void Request(string command, string body, string what)
@@ -1583,7 +1583,7 @@ internal static class MirrorWindow
     {
         filtersLoading = true;
 
-        ClientChannel.Send("mirror.filters.get", "", (ok, body) =>
+        ClientChannel.Send(MirrorProtocol.FiltersGet, "", (ok, body) =>
         {
             // Loaded is set even when the answer fails. That way Open does not ask again in the
             // same world, and the defaults stay on screen.
@@ -1628,11 +1628,11 @@ internal static class MirrorWindow
 
         // Each page's filter is stored under its own key. The key names must match the ones
         // LoadFilters reads through Key.
-        ClientChannel.Send("mirror.filters.set", "gear|" + JsonSerializer.Serialize(Gear), null);
-        ClientChannel.Send("mirror.filters.set", "weapons|" + JsonSerializer.Serialize(Weapons), null);
-        ClientChannel.Send("mirror.filters.set", "consumables|" + JsonSerializer.Serialize(Consumables), null);
-        ClientChannel.Send("mirror.filters.set", "blood|" + JsonSerializer.Serialize(Blood), null);
-        ClientChannel.Send("mirror.filters.set", "jewels|" + JsonSerializer.Serialize(Jewels), null);
+        ClientChannel.Send(MirrorProtocol.FiltersSet, "gear|" + JsonSerializer.Serialize(Gear), null);
+        ClientChannel.Send(MirrorProtocol.FiltersSet, "weapons|" + JsonSerializer.Serialize(Weapons), null);
+        ClientChannel.Send(MirrorProtocol.FiltersSet, "consumables|" + JsonSerializer.Serialize(Consumables), null);
+        ClientChannel.Send(MirrorProtocol.FiltersSet, "blood|" + JsonSerializer.Serialize(Blood), null);
+        ClientChannel.Send(MirrorProtocol.FiltersSet, "jewels|" + JsonSerializer.Serialize(Jewels), null);
     }
 
     public sealed class GearFilter
