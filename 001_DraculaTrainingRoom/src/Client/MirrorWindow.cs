@@ -1211,10 +1211,10 @@ internal static class MirrorWindow
             var reached = Blood.Quality >= threshold;
             // Bonuses past the fifth are labelled with plain numbers, because Roman has only five
             // entries.
-            var hue = i < Roman.Length ? Roman[i] : (i + 1).ToString();
+            var numeral = i < Roman.Length ? Roman[i] : (i + 1).ToString();
             lines.Add(reached
-                ? $"<b>{hue}</b>  {primaries[i]}"
-                : $"<color=#9E948C><b>{hue}</b>  {Strip(primaries[i])}  ({threshold:0}%+)</color>");
+                ? $"<b>{numeral}</b>  {primaries[i]}"
+                : $"<color=#9E948C><b>{numeral}</b>  {Strip(primaries[i])}  ({threshold:0}%+)</color>");
         }
         BodyText(right, lines);
 
@@ -1406,9 +1406,9 @@ internal static class MirrorWindow
 
         // the detail panel: a window for the gem's name, its column of sections below, and the
         // vanilla button
-        var (win, subtitle) = VanillaUI.Window(content, TabName(Tab.Jewels));
+        var (win, title) = VanillaUI.Window(content, TabName(Tab.Jewels));
         SideWindow(win, right: true);
-        rightTitle = subtitle;
+        rightTitle = title;
         var panel = UIKit.Column(win, 8);
         // The panel sits between the title strip and the create button at the foot.
         UIKit.Stretch(panel, 32, 64, 32, 92);
