@@ -60,7 +60,7 @@ public static class Protocol
     public static List<string> Reply(int id, bool ok, string body)
     {
         string flagged = (ok ? "1|" : "0|") + body;
-        List<string> dressings = new();
+        List<string> lines = new();
         // Ceiling division with a floor of one, so an empty body still sends one packet; e.g. 761
         // chars gives 3 chunks of 380, 380 and 1.
         int total = Math.Max(1, (flagged.Length + ChunkChars - 1) / ChunkChars);
@@ -68,9 +68,9 @@ public static class Protocol
         {
             int start = i * ChunkChars;
             string slice = flagged.Substring(start, Math.Min(ChunkChars, flagged.Length - start));
-            dressings.Add($"{Prefix}r|{id}|{i}|{total}|{slice}");
+            lines.Add($"{Prefix}r|{id}|{i}|{total}|{slice}");
         }
-        return dressings;
+        return lines;
     }
 
     /// Reassembles chunked responses per id.
