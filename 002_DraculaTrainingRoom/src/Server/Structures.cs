@@ -42,9 +42,9 @@ internal static class Structures
     {
         // Disabled instances are included, so a disabled structure is reused instead of
         // duplicated.
-        var e = Ecs.Query(EntityQueryOptions.IncludeDisabled,
+        var query = Ecs.Query(EntityQueryOptions.IncludeDisabled,
             typeof(PrefabGUID), typeof(Translation));
-        foreach (var en in Ecs.ToList(e))
+        foreach (var en in Ecs.ToList(query))
         {
             if (Ecs.Guid(en).GuidHash != guid.GuidHash) continue;
             var t = Ecs.Read<Translation>(en).Value;
