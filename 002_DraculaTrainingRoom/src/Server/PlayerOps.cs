@@ -111,10 +111,10 @@ internal static class PlayerOps
     /// <summary>the game's debug unlocks for V Bloods, research and achievements; run once per player at setup</summary>
     public static void UnlockEverything(Entity user, Entity character)
     {
-        var evt = From(user, character);
-        Core.DebugEvents.UnlockAllVBloods(evt);
-        Core.DebugEvents.UnlockAllResearch(evt);
-        Core.DebugEvents.CompleteAllAchievements(evt);
+        var from = From(user, character);
+        Core.DebugEvents.UnlockAllVBloods(from);
+        Core.DebugEvents.UnlockAllResearch(from);
+        Core.DebugEvents.CompleteAllAchievements(from);
     }
 
     /// <summary>
