@@ -5,7 +5,7 @@ using HarmonyLib;
 
 namespace DraculaTrainingRoom.Server;
 
-[BepInPlugin(Guid, "Dracula Training Room (server)", "1.0.0")]
+[BepInPlugin(Guid, "Dracula Training Room (server)", ModInfo.Version)]
 [BepInProcess("VRisingServer.exe")]
 public class Plugin : BasePlugin
 {
