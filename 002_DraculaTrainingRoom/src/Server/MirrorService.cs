@@ -19,14 +19,14 @@ internal static class MirrorService {
     };
 
     public static void Register() {
-        ServerChannel.Register("mirror.give", Give);
-        ServerChannel.Register("mirror.weapon", Weapon);
-        ServerChannel.Register("mirror.jewel", Jewel);
-        ServerChannel.Register("mirror.blood", Blood);
+        ServerChannel.Register(MirrorProtocol.Give, Give);
+        ServerChannel.Register(MirrorProtocol.Weapon, Weapon);
+        ServerChannel.Register(MirrorProtocol.Jewel, Jewel);
+        ServerChannel.Register(MirrorProtocol.Blood, Blood);
         // Filters are keyed by the user's platform id and saved in ModState, so they follow the
         // player across characters.
-        ServerChannel.Register("mirror.filters.get", r => (true, System.Text.Json.JsonSerializer.Serialize(FiltersOf(r.User))));
-        ServerChannel.Register("mirror.filters.set", r => {
+        ServerChannel.Register(MirrorProtocol.FiltersGet, r => (true, System.Text.Json.JsonSerializer.Serialize(FiltersOf(r.User))));
+        ServerChannel.Register(MirrorProtocol.FiltersSet, r => {
             // Body: "Boss|value". Value may be empty ("no filter").
             int bar = r.Body.IndexOf('|');
             // A missing bar or an empty boss name is rejected; the value after the bar may be
