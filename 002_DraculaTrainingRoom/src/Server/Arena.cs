@@ -105,7 +105,7 @@ internal static class Arena
         Layout.Zone zone = Layout.Classify(pos);
         // A player leaving the arena stays counted as inside while x is at least 692, so brushing
         // the gate does not reset them.
-        if (zone == Layout.Zone.Balcony && t.Zone == Layout.Zone.Arena && pos.x >= 692f)
+        if (zone == Layout.Zone.Balcony && t.Zone == Layout.Zone.Arena && pos.x >= Layout.BalconyEdgeX)
         {
             zone = Layout.Zone.Arena; // small leave-slack back through the front gate
         }
