@@ -18,8 +18,7 @@ internal sealed class ModState
     {
         // A file holding JSON null yields a fresh state; a missing or malformed file throws, so
         // callers check existence first.
-        var state = JsonSerializer.Deserialize<ModState>(File.ReadAllText(PathOf(dir))) ?? new ModState();
-        return state;
+        return JsonSerializer.Deserialize<ModState>(File.ReadAllText(PathOf(dir))) ?? new ModState();
     }
 
     public void Save()

@@ -35,8 +35,7 @@ internal static class SpellSchools
 
     static Entity ProgressionEntity(Entity userEntity)
     {
-        var mapper = Ecs.Read<ProgressionMapper>(userEntity);
-        return mapper.ProgressionEntity._Entity;
+        return Ecs.Read<ProgressionMapper>(userEntity).ProgressionEntity._Entity;
     }
 
     static System.Collections.Generic.HashSet<int> Unlocked(Entity userEntity)
