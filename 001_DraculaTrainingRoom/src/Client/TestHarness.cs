@@ -308,28 +308,28 @@ internal static partial class TestHarness
     private static IEnumerator SpellbookShots()
     {
         yield return new Wait(3);
-        var psRes = new ClientChannel.Call();
-        yield return ClientChannel.Ask("dt.progression", "", psRes, 15);
-        Log("progression: " + psRes.Body);
+        var progression = new ClientChannel.Call();
+        yield return ClientChannel.Ask("dt.progression", "", progression, 15);
+        Log("progression: " + progression.Body);
         // The reply must start with "54/54", unlocked out of total.
-        Expect(psRes.Ok && psRes.Body.StartsWith("54/54"), "every spellbook spell is unlocked");
+        Expect(progression.Ok && progression.Body.StartsWith("54/54"), "every spellbook spell is unlocked");
 
-        var probeV = new ClientChannel.Call();
-        yield return ClientChannel.Ask("dt.spellprobe", "", probeV, 15);
-        Log("spellbook: " + probeV.Body);
-        Expect(probeV.Ok && probeV.Body.Contains("passives=18"), "every spell school mastery bonus is granted");
+        var spellProbe = new ClientChannel.Call();
+        yield return ClientChannel.Ask("dt.spellprobe", "", spellProbe, 15);
+        Log("spellbook: " + spellProbe.Body);
+        Expect(spellProbe.Ok && spellProbe.Body.Contains("passives=18"), "every spell school mastery bonus is granted");
 
         HUDMenuManager.ToggleMenu(Core.ClientWorld, HUDMenuType.FullscreenMenu);
         yield return new Wait(3);
         yield return Capture("fullscreen_default");
         var fsm = UnityEngine.Object.FindObjectOfType<FullscreenMenu>();
         Log("fullscreen menu: " + (fsm == null ? "none" : fsm.CurrentView?.State.ToString()));
-        var spells = Core.ClientWorld.GetExistingSystemManaged<FullscreenMenuMapper>();
+        var menuMapper = Core.ClientWorld.GetExistingSystemManaged<FullscreenMenuMapper>();
         // The view state entity exists only after the fullscreen menu has been built once.
-        if (spells != null && spells._ViewStateEntity != Entity.Null)
+        if (menuMapper != null && menuMapper._ViewStateEntity != Entity.Null)
         {
             var b = new Il2CppSystem.Text.StringBuilder();
-            EntityDebuggingUtility.DumpEntity(Core.ClientWorld, spells._ViewStateEntity, true, b);
+            EntityDebuggingUtility.DumpEntity(Core.ClientWorld, menuMapper._ViewStateEntity, true, b);
             string dump = b.ToString().Replace("\n", " | ");
             // The dump is cut to at most 600 characters so the log line stays short.
             Log("view state entity: " + dump.Substring(0, Math.Min(600, dump.Length)));
@@ -880,8 +880,8 @@ internal static partial class TestHarness
 
         // Takes the first target whose text starts with "1. " and clicks its button; this throws
         // if it has no standard button.
-        var star = TargetWithText(t => t.StartsWith("1. "));
-        if (star != null) star.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        var firstMod = TargetWithText(t => t.StartsWith("1. "));
+        if (firstMod != null) firstMod.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         yield return new Wait(0.3f);
         Expect(cell != null && Math.Abs(jewelList.content.anchoredPosition.y - scroll) < 1, "a modifier toggle keeps the list too");
 
@@ -938,9 +938,9 @@ internal static partial class TestHarness
         }
         else
         {
-            var traitButtons2 = Tooltip.HostTransform.GetComponentsInChildren<UnityEngine.UI.Button>(true).Where(b => b.name == "Trait").ToList();
-            Expect(traitButtons2.Count == 3 && traitButtons2[0].onClick.GetPersistentEventCount() == 0
-                && traitButtons2[2].colors.normalColor == UIKit.Unavailable && traitButtons2[1].colors.normalColor == UIKit.Selected,
+            var traitChips = Tooltip.HostTransform.GetComponentsInChildren<UnityEngine.UI.Button>(true).Where(b => b.name == "Trait").ToList();
+            Expect(traitChips.Count == 3 && traitChips[0].onClick.GetPersistentEventCount() == 0
+                && traitChips[2].colors.normalColor == UIKit.Unavailable && traitChips[1].colors.normalColor == UIKit.Selected,
                 "three traits, the third locked below 60 %");
         }
         // At 100 the third trait (index 2) can be picked.
