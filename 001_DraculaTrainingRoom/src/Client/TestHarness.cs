@@ -536,31 +536,31 @@ internal static partial class TestHarness
         // The catalog must be built before its guids are used in the server commands.
         yield return Catalog.Build();
         CatalogItem chest = Catalog.Gear.First(g => g.Slot == GearSlot.Chest);
-        yield return Server("mirror.give", $"{chest.Guid} 1", "give chest");
+        yield return Server(MirrorProtocol.Give, $"{chest.Guid} 1", "give chest");
         CatalogItem pot = Catalog.Consumables.First(c => c.Internal.Contains("HealingPotion_T02"));
-        yield return Server("mirror.give", $"{pot.Guid} 10", "give potions");
+        yield return Server(MirrorProtocol.Give, $"{pot.Guid} 10", "give potions");
         CatalogItem sword = Catalog.Weapons.First(w => w.Internal == "Item_Weapon_Sword_Legendary_T08");
         // Take(4) needs at least four stat mods; with fewer, mods[3] throws.
         int[] mods = sword.StatMods.Take(4).ToArray();
         // The weapon command takes the guid, 3, one infusion, then four mod and value pairs, e.g.
         // "1000", "1000", "500" and "0".
-        yield return Server("mirror.weapon", $"{sword.Guid} {3} {sword.Infusions[0]} {mods[0]} 1000 {mods[1]} 1000 {mods[2]} 500 {mods[3]} 0", "weapon");
+        yield return Server(MirrorProtocol.Weapon, $"{sword.Guid} {MirrorProtocol.MaxTier} {sword.Infusions[0]} {mods[0]} 1000 {mods[1]} 1000 {mods[2]} 500 {mods[3]} 0", "weapon");
         JewelAbility jewel = Catalog.Jewels.First(j => j.Internal.Contains("BloodRite"));
         int[] jm = jewel.Mods.Take(4).ToArray();
-        yield return Server("mirror.jewel", $"{jewel.Guid} {3} {jm[0]} 1000 {jm[1]} 1000 {jm[2]} 1000 {jm[3]} 1000", "jewel");
+        yield return Server(MirrorProtocol.Jewel, $"{jewel.Guid} {MirrorProtocol.MaxTier} {jm[0]} 1000 {jm[1]} 1000 {jm[2]} 1000 {jm[3]} 1000", "jewel");
         BloodTypeEntry rogue = Catalog.BloodTypes.First(b => b.Internal == "BloodType_Rogue");
         BloodTypeEntry warrior = Catalog.BloodTypes.First(b => b.Internal == "BloodType_Warrior");
         // Mixed potion: primary Rogue 100, secondary Warrior 100, and the last value 2, listed
         // later as "#2".
-        yield return Server("mirror.blood", $"{Catalog.MixedBloodMerlot} {rogue.Guid} 100 {warrior.Guid} 100 2", "mixed blood");
+        yield return Server(MirrorProtocol.Blood, $"{Catalog.MixedBloodMerlot} {rogue.Guid} 100 {warrior.Guid} 100 2", "mixed blood");
         // A plain potion has zeros for the secondary type, its quality and the last value.
-        yield return Server("mirror.blood", $"{Catalog.BloodMerlot} {warrior.Guid} 100 0 0 0", "blood");
+        yield return Server(MirrorProtocol.Blood, $"{Catalog.BloodMerlot} {warrior.Guid} 100 0 0 0", "blood");
 
         // Filters go as "<tab>|<json>"; the get below must return what was set.
-        yield return Server("mirror.filters.set", "weapons|{\"best\":true,\"type\":\"Sword\"}", "filters set");
+        yield return Server(MirrorProtocol.FiltersSet, "weapons|{\"best\":true,\"type\":\"Sword\"}", "filters set");
         yield return new Wait(1);
         var f = new ClientChannel.Call();
-        yield return ClientChannel.Ask("mirror.filters.get", "", f, 15);
+        yield return ClientChannel.Ask(MirrorProtocol.FiltersGet, "", f, 15);
         Log("filters: " + f.Body);
         Expect(f.Body.Contains("Sword"), "filters stored");
 
@@ -1068,8 +1068,8 @@ internal static partial class TestHarness
         yield return Server("dt.tp", "680.5 25 -2819.5", "tp mixer");
         BloodTypeEntry rogue = Catalog.BloodTypes.First(b => b.Internal == "BloodType_Rogue");
         BloodTypeEntry warrior = Catalog.BloodTypes.First(b => b.Internal == "BloodType_Warrior");
-        yield return Server("mirror.blood", $"{Catalog.BloodMerlot} {rogue.Guid} 100 0 0 0", "rogue potion");
-        yield return Server("mirror.blood", $"{Catalog.BloodMerlot} {warrior.Guid} 95 0 0 0", "warrior potion");
+        yield return Server(MirrorProtocol.Blood, $"{Catalog.BloodMerlot} {rogue.Guid} 100 0 0 0", "rogue potion");
+        yield return Server(MirrorProtocol.Blood, $"{Catalog.BloodMerlot} {warrior.Guid} 95 0 0 0", "warrior potion");
         yield return new Wait(2);
 
         // Tries standing spots one after another until the mixer menu opens after an F press.
@@ -1174,7 +1174,7 @@ internal static partial class TestHarness
 
         JewelAbility jewel = Catalog.Jewels.First(j => j.Internal.Contains("BloodRite"));
         int[] jm = jewel.Mods.Take(4).ToArray();
-        yield return Server("mirror.jewel", $"{jewel.Guid} {3} {jm[0]} 1000 {jm[1]} 1000 {jm[2]} 1000 {jm[3]} 1000", "a jewel in the inventory");
+        yield return Server(MirrorProtocol.Jewel, $"{jewel.Guid} {MirrorProtocol.MaxTier} {jm[0]} 1000 {jm[1]} 1000 {jm[2]} 1000 {jm[3]} 1000", "a jewel in the inventory");
         yield return new Wait(1);
 
         // "jewelref-table" skips the inventory and spells part and goes straight to the table.
@@ -1699,7 +1699,7 @@ internal static partial class TestHarness
 
         // Defeat: downed player resets to the balcony with health, blood and repaired gear
         yield return Server("dt.blood", "BloodType_Brute 30", null);
-        yield return Server("mirror.give", $"{Catalog.Gear.First(g => g.Slot == GearSlot.Chest).Guid} 1", "give chest");
+        yield return Server(MirrorProtocol.Give, $"{Catalog.Gear.First(g => g.Slot == GearSlot.Chest).Guid} 1", "give chest");
         yield return new Wait(0.5f);
         yield return Server("dt.wear", "0.1", "wear gear");
         // Cleared before going down so only the reset push is caught.
