@@ -1514,7 +1514,7 @@ internal static partial class TestHarness
         Log($"langswitch scenario: {fails} failure(s)");
     }
 
-    internal static bool IsTextShown(string s) => ((UnityEngine.Component)Tooltip.HostTransform).GetComponentsInChildren<TMPro.TextMeshProUGUI>().Any(t => t.text == s);
+    internal static bool IsTextShown(string s) => Tooltip.HostTransform.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Any(t => t.text == s);
     private static void LogClientInteractor(string tag)
     {
         // Shows the prefab hash of an entity, or the entity itself when it is null or has no
