@@ -1,7 +1,7 @@
 namespace DraculaTrainingRoom.Client;
 
 /// <summary>
-/// Explicit values fix the equipment slot order, so reordering members changes slot numbering.
+/// Explicit values fix the equipment slot order, so reordering members does not change slot numbering.
 /// </summary>
 internal enum GearSlot
 {
